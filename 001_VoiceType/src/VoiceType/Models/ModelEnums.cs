@@ -9,5 +9,5 @@ public enum ModelReadyMode { EnergySaving, Balanced, AlwaysReady }
 public enum RecognitionTask { Transcribe, TranslateToEnglish }
 public enum SpeechModel { ParakeetTdt06BV3, LargeV3, LargeV3Turbo, CompactTurboQ5, Auto }
 public enum SpeechRecognitionEngine { Parakeet, Whisper }
-public enum SpellCheckProvider { Local, Windows }
+public enum SpellCheckProvider { Local, Windows, LocalAndWindows }
 public enum ThemePreference { Dark, Light }

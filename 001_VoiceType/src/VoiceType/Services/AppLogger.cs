@@ -29,11 +29,16 @@ public static class AppLogger
         return WriteException("gpu-recognition-fallback.log", exception);
     }
 
+    public static string WriteDiagnostic(string title, string details)
+    {
+        return WriteException("diagnostics.log", title + Environment.NewLine + details);
+    }
+
     /// <summary>
     /// Returns the path written, or a fixed Russian message when logging failed. It never throws,
     /// so it can be called from catch blocks.
     /// </summary>
-    private static string WriteException(string fileName, Exception exception)
+    private static string WriteException(string fileName, object exception)
     {
         var directories = new[]
         {

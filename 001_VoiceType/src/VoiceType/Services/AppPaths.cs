@@ -1,5 +1,4 @@
 using System.IO;
-using VoiceType.Hardware;
 using VoiceType.Models;
 
 namespace VoiceType.Services;
@@ -55,7 +54,7 @@ public static class AppPaths
         bool currentModelExists = File.Exists(Path.Combine(current.EffectiveDirectory, "ggml-silero-v6.2.0.bin"));
         return current.UnavailableTarget is null && !currentModelExists
             && File.Exists(Path.Combine(bundledDirectory, "ggml-silero-v6.2.0.bin"))
-            ? RelocatedStorageResolver.ResolveVoiceActivity(bundledDirectory, CommonDataDirectory, allowLegacyMigration: false)
+            ? RelocatedStorageResolver.ResolveVoiceActivity(bundledDirectory, CommonDataDirectory, allowDriveDiscovery: false)
             : current;
     }
     public static string EffectiveVadDirectory => VadLocation.EffectiveDirectory;

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Security.Cryptography;
-using VoiceType.Services.Commands;
 
 namespace VoiceType.Services;
 
