@@ -23,7 +23,7 @@ public static class DictionaryMigrationService
     /// <summary>
     /// Migrates shared dictionaries behind the dictionary gate, escalating to an elevated process when direct migration fails.
     /// </summary>
-    public static async Task<string?> EnsureAsync(bool retryDeferred, CancellationToken token)
+    public static async Task<string?> EnsureAsync(bool retryDeferred = false, CancellationToken token = default)
     {
         // The gate keeps migrations from overlapping, including an elevated child started by
         // another caller.
