@@ -213,7 +213,7 @@ public partial class CustomDictionaryWindow : Window
                 return;
             }
 
-            if (SpeechModelCatalog.Get(model).Engine == SpeechEngine.Parakeet)
+            if (SpeechModelCatalog.Get(model).Engine == SpeechRecognitionEngine.Parakeet)
             {
                 PromptBudgetText.Text = LocalizationService.Translate(LocalizationService.IsEnglish
                     ? "Parakeet applies exact dictionary replacements after recognition; this model does not use a Whisper prompt."

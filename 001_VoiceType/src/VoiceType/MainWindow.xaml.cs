@@ -1152,7 +1152,7 @@ public partial class MainWindow
                 var hardwareStatusText = !string.IsNullOrWhiteSpace(result.GpuDeviceName)
                     ? "Распознавание: " + result.GpuDeviceName
                     : BuildHardwareStatusText(candidate.Backend, candidate.DeviceIndex);
-                return (result.Text, hardwareStatusText);
+                return (result.Transcript, hardwareStatusText);
             }
             catch (OperationCanceledException)
             {

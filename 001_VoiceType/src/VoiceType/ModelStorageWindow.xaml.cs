@@ -180,7 +180,7 @@ public partial class ModelStorageWindow : Window
         // Relocation is refused while the bundled CUDA runtime is the effective backend, because
         // its loaded DLLs cannot be moved; the user must switch backend and restart first.
         if (AppPaths.CudaRuntime.Source == CudaRuntimeSource.Application &&
-            WhisperRuntimeConfigurator.EffectiveBackend == WhisperAccelerationBackend.Cuda)
+            WhisperRuntimeConfigurator.EffectiveBackend == Models.ComputeBackend.NvidiaGpu)
         {
             ThemedMessageBox.Show(L(
                 "Сейчас VoiceType использует встроенный CUDA runtime, и его DLL загружены в память. " +

@@ -114,9 +114,66 @@ internal static class AutomaticSpeechModelSelector
             model => (!whisperOnly || model.Engine == SpeechRecognitionEngine.Whisper) && installed(model.Value));
         // When nothing suitable is installed, a default model is still returned, so callers must
         // check whether it is actually installed.
-        return new(descriptor?.Value ?? (whisperOnly ? SpeechModel.Base : SpeechModel.ParakeetTdt06BV3),
+        return new(descriptor?.Value ?? (whisperOnly ? SpeechModel.CompactTurboQ5 : SpeechModel.ParakeetTdt06BV3),
             ComputeBackend.Cpu,
             0);
+    }
+
+    /// <summary>
+    /// The terminal CPU fallback after GPU failures: the Whisper model SelectCpu falls back to.
+    /// </summary>
+    internal static SpeechModel CpuModel => SpeechModel.CompactTurboQ5;
+
+    /// <summary>
+    /// Every installed model that fits the card, best quality first, by the same memory rule as
+    /// Select; without a dedicated-memory figure only Parakeet is offered.
+    /// </summary>
+    internal static IEnumerable<AutomaticModelChoice> EnumerateGpuFallbacks(
+        ComputeBackend backend,
+        int deviceIndex,
+        GpuMemoryBudget? memory,
+        Func<SpeechModel, bool> installed) =>
+        EnumerateFallbacks(backend, deviceIndex, memory, installed, whisperOnly: false);
+
+    /// <summary>
+    /// As EnumerateGpuFallbacks with Whisper models only, so nothing is offered without a
+    /// dedicated-memory figure.
+    /// </summary>
+    internal static IEnumerable<AutomaticModelChoice> EnumerateWhisperGpuFallbacks(
+        ComputeBackend backend,
+        int deviceIndex,
+        GpuMemoryBudget? memory,
+        Func<SpeechModel, bool> installed) =>
+        EnumerateFallbacks(backend, deviceIndex, memory, installed, whisperOnly: true);
+
+    private static IEnumerable<AutomaticModelChoice> EnumerateFallbacks(
+        ComputeBackend backend,
+        int deviceIndex,
+        GpuMemoryBudget? memory,
+        Func<SpeechModel, bool> installed,
+        bool whisperOnly)
+    {
+        if (backend == ComputeBackend.Cpu)
+            yield break;
+
+        if (memory is not { DedicatedBytes: > 0 } budget)
+        {
+            if (!whisperOnly && installed(SpeechModel.ParakeetTdt06BV3))
+                yield return new(SpeechModel.ParakeetTdt06BV3, backend, deviceIndex);
+            yield break;
+        }
+
+        var availableBytes = Math.Min(budget.AvailableBudgetBytes, budget.DedicatedBytes);
+        foreach (var (model, requiredBytes) in QualityOrder)
+        {
+            if (whisperOnly && SpeechModelCatalog.Get(model).Engine != SpeechRecognitionEngine.Whisper)
+                continue;
+            var requiredReserve = backend == ComputeBackend.VulkanGpu
+                ? requiredBytes + VulkanGpuRuntimeReserveBytes
+                : requiredBytes;
+            if (availableBytes >= requiredReserve && installed(model))
+                yield return new(model, backend, deviceIndex);
+        }
     }
 
     /// <summary>

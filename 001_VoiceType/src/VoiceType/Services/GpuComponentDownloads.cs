@@ -53,7 +53,7 @@ internal static class GpuComponentDownloads
            (device != ComputeBackend.NvidiaGpu || engine != SpeechRecognitionEngine.Whisper || AppPaths.CudaRuntime.IsAvailable);
 
     private static string BackendDirectory(SpeechRecognitionEngine engine, ComputeBackend device)
-        => "runtimes/" + (engine == SpeechRecognitionEngine.Nemo ? "nemo-speech/" : "whisper/") + (device == ComputeBackend.NvidiaGpu ? "cuda/" : "vulkan/");
+        => "runtimes/" + (engine == SpeechRecognitionEngine.Parakeet ? "nemo-speech/" : "whisper/") + (device == ComputeBackend.NvidiaGpu ? "cuda/" : "vulkan/");
     /// <summary>
     /// NeMo on CUDA needs the two cuBLAS libraries next to its own files before the backend counts
     /// as present.
@@ -62,11 +62,11 @@ internal static class GpuComponentDownloads
     {
         var nvidia = device == ComputeBackend.NvidiaGpu;
         var path = Path.Combine(applicationDirectory, BackendDirectory(engine, device));
-        var files = engine == SpeechRecognitionEngine.Nemo
+        var files = engine == SpeechRecognitionEngine.Parakeet
             ? new[] { "nemo_speech_asr_c.dll", "nemo_speech_asr.dll", "nemo_speech_speechlm.dll", "llama-common.dll", "llama.dll", "ggml.dll", "ggml-base.dll", "ggml-cpu.dll", nvidia ? "ggml-cuda.dll" : "ggml-vulkan.dll" }
             : new[] { "whisper.dll", "ggml-whisper.dll", "ggml-base-whisper.dll", "ggml-cpu-whisper.dll", nvidia ? "ggml-cuda-whisper.dll" : "ggml-vulkan-whisper.dll" };
         return files.All(name => File.Exists(Path.Combine(path, name))) &&
-            (!nvidia || engine != SpeechRecognitionEngine.Nemo ||
+            (!nvidia || engine != SpeechRecognitionEngine.Parakeet ||
              (File.Exists(Path.Combine(path, "cublas64_13.dll")) && File.Exists(Path.Combine(path, "cublasLt64_13.dll"))));
     }
     internal static GpuDownloadPackage? GetMissingBackend(string applicationDirectory, SpeechRecognitionEngine engine, ComputeBackend device)
@@ -75,8 +75,8 @@ internal static class GpuComponentDownloads
             return null;
         var source = (engine, device) switch
         {
-            (SpeechRecognitionEngine.Nemo, ComputeBackend.NvidiaGpu) => new ComponentDownloadSource(new Uri($"{NemoUrl}nemo-speech-0.3.0-windows-x86_64-cuda.zip"), 508_625_181, "d0d32ae1bf6ee0534767a47b2aa0e9e2ff6fe39643465c0baae9301d04f6ed42"),
-            (SpeechRecognitionEngine.Nemo, _) => new ComponentDownloadSource(new Uri($"{NemoUrl}nemo-speech-0.3.0-windows-x86_64-vulkan.zip"), 22_417_032, "72b3b8b41bfe2be0320eff4e9d310594e4f99deefcde4a157799a039656963ce"),
+            (SpeechRecognitionEngine.Parakeet, ComputeBackend.NvidiaGpu) => new ComponentDownloadSource(new Uri($"{NemoUrl}nemo-speech-0.3.0-windows-x86_64-cuda.zip"), 508_625_181, "d0d32ae1bf6ee0534767a47b2aa0e9e2ff6fe39643465c0baae9301d04f6ed42"),
+            (SpeechRecognitionEngine.Parakeet, _) => new ComponentDownloadSource(new Uri($"{NemoUrl}nemo-speech-0.3.0-windows-x86_64-vulkan.zip"), 22_417_032, "72b3b8b41bfe2be0320eff4e9d310594e4f99deefcde4a157799a039656963ce"),
             (_, ComputeBackend.NvidiaGpu) => new ComponentDownloadSource(new Uri($"{NuGetUrl}whisper.net.runtime.cuda.windows/1.9.1/whisper.net.runtime.cuda.windows.1.9.1.nupkg"), 142_586_522, "3b765c9690c114825af1e9fd48e8f2e6f8b798c314d29e27e09640da479dfceb"),
             _ => new ComponentDownloadSource(new Uri($"{NuGetUrl}whisper.net.runtime.vulkan/1.9.1/whisper.net.runtime.vulkan.1.9.1.nupkg"), 36_867_136, "25fbea771d8aaffc4588a1d6aa1345a7bbc74912a8ada895d1695bbacfc1135a")
         };

@@ -304,7 +304,7 @@ public sealed class NemoSpeechRecognizer : IDisposable
     /// </summary>
     private static void PrepareNativeSearchPath(string runtimeDirectory, ComputeBackend backend)
     {
-        var directories = backend == ComputeBackend.Cuda
+        var directories = backend == ComputeBackend.NvidiaGpu
             ? new[] { runtimeDirectory, AppPaths.CudaDirectory }
             : new[] { runtimeDirectory };
         var current = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Process) ?? string.Empty;

@@ -237,8 +237,12 @@ public sealed class ReusableRecognitionWorkerSession : IAsyncDisposable
 
     private void HandleStatus(RecognitionMessage message)
     {
+        // A Whisper worker on a GPU fails as a WhisperGpuException, so the caller can skip the
+        // other Whisper models on that device.
         if (message.Kind == "error")
-            throw new InvalidOperationException(message.Detail ?? "Ошибка GPU.");
+            throw Engine == SpeechRecognitionEngine.Whisper && Backend != ComputeBackend.Cpu
+                ? new WhisperGpuException(message.Detail ?? "Ошибка GPU.")
+                : new InvalidOperationException(message.Detail ?? "Ошибка GPU.");
         if (message.Kind != "status")
             throw new InvalidDataException("Неожиданный ответ GPU-процесса.");
         _stage = message.Detail ?? _stage;
