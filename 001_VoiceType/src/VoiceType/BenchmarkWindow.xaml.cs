@@ -289,8 +289,9 @@ public partial class BenchmarkWindow : Window
         var isReady = new ModelManager(model).IsModelReady;
         checkBox.IsEnabled = isReady;
         checkBox.IsChecked = isReady;
-        // Tag, when set, keeps the untranslated base text. Without it a second call would read
+        // Tag keeps the untranslated base text from the first call. Without it a second call would read
         // Text that already carries the translated "not installed" suffix and append it again.
+        modelInfoText.Tag ??= modelInfoText.Text;
         var baseInfo = modelInfoText.Tag as string ?? modelInfoText.Text;
         modelInfoText.Text = isReady
             ? L(baseInfo)

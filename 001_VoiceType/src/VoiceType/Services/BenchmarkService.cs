@@ -89,75 +89,7 @@ public sealed partial class BenchmarkService
             }
 
             var json = await File.ReadAllTextAsync(resultPath, cancellationToken);
-            var workerResult = JsonSerializer.Deserialize<BenchmarkWorkerResult>(json, JsonOptions);
-            if (workerResult is null)
-            {
-                return CreateFailure(scenario, "Не удалось прочитать результат бенчмарка.");
-            }
-
-            if (!workerResult.Success)
-            {
-                return CreateFailure(
-                    scenario,
-                    GetFriendlyWorkerError(scenario.Backend, workerResult.ErrorMessage));
-            }
-
-            // Older or simpler worker output may carry only the top-level timing and transcript
-            // with no iteration list. In that case a single run numbered 1 is built from those
-            // fields, so the median, min, max and average below always have at least one element.
-            var iterations = workerResult.Iterations.Count > 0
-                ? workerResult.Iterations
-                : [new BenchmarkWorkerIteration
-                {
-                    Number = 1,
-                    RecognitionMilliseconds = workerResult.RecognitionMilliseconds,
-                    Transcript = workerResult.Transcript
-                }];
-            var measuredRuns = iterations
-                .Select(iteration => new BenchmarkMeasuredRun
-                {
-                    Number = iteration.Number,
-                    RecognitionSeconds = iteration.RecognitionMilliseconds / 1000.0,
-                    TextMatchPercent = CalculateTextMatch(ReferenceText, iteration.Transcript),
-                    Transcript = iteration.Transcript
-                })
-                .OrderBy(static run => run.Number)
-                .ToArray();
-            // The median is the primary figure, so one slow or fast outlier run does not skew it.
-            // With five runs of 2.1, 2.0, 2.4, 2.2 and 2.0 s the median is 2.1 s.
-            var recognitionSeconds = CalculateMedian(measuredRuns.Select(static run => run.RecognitionSeconds));
-            // The transcript shown is taken from the run whose time is closest to the median. With
-            // an even run count the median may match no run exactly. MinBy is non-null here
-            // because measuredRuns is never empty.
-            var representativeRun = measuredRuns.MinBy(run => Math.Abs(run.RecognitionSeconds - recognitionSeconds))!;
-            return new BenchmarkResult
-            {
-                Backend = scenario.Backend,
-                Model = scenario.Model.Value,
-                ModelName = LocalizationService.Translate(scenario.Model.SettingsName),
-                LoadedRuntime = workerResult.LoadedRuntime,
-                Success = true,
-                AudioDurationSeconds = AudioDurationSeconds,
-                RuntimeSetupSeconds = workerResult.RuntimeSetupMilliseconds / 1000.0,
-                ModelLoadSeconds = workerResult.ModelLoadMilliseconds / 1000.0,
-                WarmupRecognitionSeconds = workerResult.WarmupMilliseconds / 1000.0,
-                RecognitionSeconds = recognitionSeconds,
-                MinimumRecognitionSeconds = measuredRuns.Min(static run => run.RecognitionSeconds),
-                MaximumRecognitionSeconds = measuredRuns.Max(static run => run.RecognitionSeconds),
-                TotalSeconds = workerResult.RuntimeSetupMilliseconds / 1000.0
-                    + workerResult.ModelLoadMilliseconds / 1000.0
-                    + recognitionSeconds,
-                BenchmarkElapsedSeconds = workerResult.TotalMilliseconds / 1000.0,
-                RecognitionThreads = workerResult.RecognitionThreads,
-                GpuDeviceIndex = workerResult.GpuDeviceIndex,
-                GpuDeviceName = workerResult.GpuDeviceName,
-                ModelFileBytes = workerResult.ModelFileBytes,
-                PeakWorkingSetBytes = workerResult.PeakWorkingSetBytes,
-                PrivateMemoryBytes = workerResult.PrivateMemoryBytes,
-                Runs = measuredRuns,
-                TextMatchPercent = measuredRuns.Average(static run => run.TextMatchPercent),
-                Transcript = representativeRun.Transcript
-            };
+            return CreateResult(scenario, json);
         }
         catch (OperationCanceledException)
         {
@@ -173,6 +105,83 @@ public sealed partial class BenchmarkService
             // cancellation and failure.
             TryDelete(resultPath);
         }
+    }
+
+    /// <summary>
+    /// Turns the JSON the worker wrote into a table row: a failure row when the worker reported one,
+    /// otherwise the measured runs in seconds, scored against ReferenceText.
+    /// </summary>
+    internal BenchmarkResult CreateResult(BenchmarkScenario scenario, string json)
+    {
+        var workerResult = JsonSerializer.Deserialize<BenchmarkWorkerResult>(json, JsonOptions);
+        if (workerResult is null)
+        {
+            return CreateFailure(scenario, "Не удалось прочитать результат бенчмарка.");
+        }
+
+        if (!workerResult.Success)
+        {
+            return CreateFailure(
+                scenario,
+                GetFriendlyWorkerError(scenario.Backend, workerResult.ErrorMessage));
+        }
+
+        // Older or simpler worker output may carry only the top-level timing and transcript
+        // with no iteration list. In that case a single run numbered 1 is built from those
+        // fields, so the median, min, max and average below always have at least one element.
+        var iterations = workerResult.Iterations.Count > 0
+            ? workerResult.Iterations
+            : [new BenchmarkWorkerIteration
+            {
+                Number = 1,
+                RecognitionMilliseconds = workerResult.RecognitionMilliseconds,
+                Transcript = workerResult.Transcript
+            }];
+        var measuredRuns = iterations
+            .Select(iteration => new BenchmarkMeasuredRun
+            {
+                Number = iteration.Number,
+                RecognitionSeconds = iteration.RecognitionMilliseconds / 1000.0,
+                TextMatchPercent = CalculateTextMatch(ReferenceText, iteration.Transcript),
+                Transcript = iteration.Transcript
+            })
+            .OrderBy(static run => run.Number)
+            .ToArray();
+        // The median is the primary figure, so one slow or fast outlier run does not skew it.
+        // With five runs of 2.1, 2.0, 2.4, 2.2 and 2.0 s the median is 2.1 s.
+        var recognitionSeconds = CalculateMedian(measuredRuns.Select(static run => run.RecognitionSeconds));
+        // The transcript shown is taken from the run whose time is closest to the median. With
+        // an even run count the median may match no run exactly. MinBy is non-null here
+        // because measuredRuns is never empty.
+        var representativeRun = measuredRuns.MinBy(run => Math.Abs(run.RecognitionSeconds - recognitionSeconds))!;
+        return new BenchmarkResult
+        {
+            Backend = scenario.Backend,
+            Model = scenario.Model.Value,
+            ModelName = LocalizationService.Translate(scenario.Model.SettingsName),
+            LoadedRuntime = workerResult.LoadedRuntime,
+            Success = true,
+            AudioDurationSeconds = AudioDurationSeconds,
+            RuntimeSetupSeconds = workerResult.RuntimeSetupMilliseconds / 1000.0,
+            ModelLoadSeconds = workerResult.ModelLoadMilliseconds / 1000.0,
+            WarmupRecognitionSeconds = workerResult.WarmupMilliseconds / 1000.0,
+            RecognitionSeconds = recognitionSeconds,
+            MinimumRecognitionSeconds = measuredRuns.Min(static run => run.RecognitionSeconds),
+            MaximumRecognitionSeconds = measuredRuns.Max(static run => run.RecognitionSeconds),
+            TotalSeconds = workerResult.RuntimeSetupMilliseconds / 1000.0
+                + workerResult.ModelLoadMilliseconds / 1000.0
+                + recognitionSeconds,
+            BenchmarkElapsedSeconds = workerResult.TotalMilliseconds / 1000.0,
+            RecognitionThreads = workerResult.RecognitionThreads,
+            GpuDeviceIndex = workerResult.GpuDeviceIndex,
+            GpuDeviceName = workerResult.GpuDeviceName,
+            ModelFileBytes = workerResult.ModelFileBytes,
+            PeakWorkingSetBytes = workerResult.PeakWorkingSetBytes,
+            PrivateMemoryBytes = workerResult.PrivateMemoryBytes,
+            Runs = measuredRuns,
+            TextMatchPercent = measuredRuns.Average(static run => run.TextMatchPercent),
+            Transcript = representativeRun.Transcript
+        };
     }
 
     public async Task SaveReportAsync(
@@ -435,7 +444,7 @@ public sealed partial class BenchmarkService
 
     private static string GetFriendlyWorkerError(ComputeBackend backend, string error)
     {
-        if (backend == ComputeBackend.Cuda)
+        if (backend == ComputeBackend.NvidiaGpu)
         {
             return "CUDA-тест недоступен: " + (string.IsNullOrWhiteSpace(error)
                 ? "видеокарта или совместимый драйвер не найдены."
