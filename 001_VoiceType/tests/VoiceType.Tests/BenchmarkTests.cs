@@ -17,6 +17,7 @@ public class BenchmarkTests
     {
         var service = new BenchmarkService();
         var reference = BenchmarkService.ReferenceText;
+        var shouted = reference.ToUpperInvariant().Replace(".", "").Replace("Е", "Ё");
         // What the worker writes: five measured runs; one misses a word, one differs only in case,
         // punctuation and ё.
         var json = JsonSerializer.Serialize(new BenchmarkWorkerResult
@@ -33,7 +34,7 @@ public class BenchmarkTests
             [
                 new() { Number = 1, RecognitionMilliseconds = 2000, Transcript = reference },
                 new() { Number = 2, RecognitionMilliseconds = 2400, Transcript = reference },
-                new() { Number = 3, RecognitionMilliseconds = 2100, Transcript = reference.ToUpperInvariant().Replace(".", "").Replace("Е", "Ё") },
+                new() { Number = 3, RecognitionMilliseconds = 2100, Transcript = shouted },
                 new() { Number = 4, RecognitionMilliseconds = 2200, Transcript = reference.Replace(" контрольная", "") },
                 new() { Number = 5, RecognitionMilliseconds = 2000, Transcript = reference }
             ]
@@ -49,7 +50,7 @@ public class BenchmarkTests
         Assert.Equal(service.AudioDurationSeconds / 2.1, result.SpeedFactor, 6);
         Assert.Equal(new double[] { 100, 100, 100, 95, 100 }, result.Runs.Select(run => Math.Round(run.TextMatchPercent, 6)));
         Assert.Equal("99.0 %", result.TextMatchText);
-        Assert.StartsWith("ЗДРАВСТВУЙТЕ ЭТО", result.Transcript);
+        Assert.Equal(shouted, result.Transcript);
     }
 
     [Theory]
@@ -72,7 +73,7 @@ public class BenchmarkTests
     public async Task Saved_report_is_written_and_text_report_lists_every_row()
     {
         var service = new BenchmarkService();
-        var success = service.CreateResult(Cpu, """{"Success":true,"RecognitionMilliseconds":2000,"Transcript":"Здравствуйте"}""");
+        var success = service.CreateResult(Cpu, """{"Success":true,"GpuDeviceIndex":-1,"RecognitionMilliseconds":2000,"Transcript":"Здравствуйте"}""");
         var failure = service.CreateResult(Cpu with { Backend = ComputeBackend.VulkanGpu, GpuDeviceIndex = 0, GpuDeviceName = "Radeon" }, """{"Success":false,"ErrorMessage":"нет драйвера"}""");
 
         await service.SaveReportAsync([success, failure]);
