@@ -187,12 +187,12 @@ public partial class MainWindow
                 start++;
         }
 
-        // requireWordBoundary is true here, since this path is reached only with automatic set;
+        // automatic is true here, since this path is reached only with automatic set;
         // offsets from the slice are shifted back by start.
         return KeyboardLayoutCorrection.FindBeforeCaret(
             text[start..caret],
             isKnownInvalid,
-            requireWordBoundary: automatic) is { } correction
+            automatic: automatic) is { } correction
             ? correction with { Start = correction.Start + start }
             : null;
     }

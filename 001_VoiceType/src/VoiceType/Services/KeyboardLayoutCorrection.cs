@@ -169,8 +169,7 @@ internal static partial class KeyboardLayoutCorrection
 
         // ConvertSelection returns an offset relative to the fragment; shifting it back makes
         // Start index into the full text.
-        value.Start = sentenceStart + beforeSentenceEnd;
-        return value;
+        return value with { Start = sentenceStart + beforeSentenceEnd };
     }
 
     /// <summary>

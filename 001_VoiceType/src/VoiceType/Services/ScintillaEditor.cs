@@ -95,5 +95,8 @@ internal sealed class ScintillaEditor(Func<uint, long, long, long?> send)
         try{return Utf8.GetString(bytes);}catch(DecoderFallbackException){return null;}
     }
 
+    /// <summary>Sets the selection; false when the window did not answer (hung, exited or slow).</summary>
+    internal bool Select(long anchor,long caret)=>send(SetSelection,anchor,caret) is not null;
+
     private long? Get(uint message,long first=0)=>send(message,first,0);
 }
