@@ -269,7 +269,7 @@ namespace VoiceType.Services {
         }
 
         private static void WriteStatus(string id, string state, string message) {
-            WriteJson(MachineUpdateLocations.StatusFile, new { Id = id, State = state, message });
+            WriteJson(MachineUpdateLocations.StatusFile, new { id, state, message });
         }
 
         internal static void WriteFailure(Exception exception) {

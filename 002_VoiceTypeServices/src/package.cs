@@ -97,7 +97,7 @@ internal sealed record SignedUpdateCatalog(string Version, IReadOnlyList<SignedU
     {
         // Version.TryParse accepts short/build-only forms that VoiceType never publishes, so an
         // upgrade cannot mislead a client or participate in component compatibility decisions.
-        if (Version.TryParse(text, out version) && version?.Revision is -1 && version.Build >= 0) return string.Equals(version.ToString(), text, StringComparison.Ordinal);
+        if (System.Version.TryParse(text, out version) && version?.Revision is -1 && version.Build >= 0) return string.Equals(version.ToString(), text, StringComparison.Ordinal);
         return false;
     }
 
@@ -107,4 +107,6 @@ internal sealed record SignedUpdateCatalog(string Version, IReadOnlyList<SignedU
 internal sealed class UpdateServiceVersionException : IOException
 {
     internal string RequiredVersion { get; }
+
+    internal UpdateServiceVersionException(string requiredVersion) : base($"The VoiceType update service must be version {requiredVersion} or newer.") => RequiredVersion = requiredVersion;
 }

@@ -189,4 +189,8 @@ internal sealed record SignedUpdateCatalog(
 internal sealed partial class UpdateServiceVersionException : IOException
 {
 	internal string RequiredVersion { get; }
+
+	internal UpdateServiceVersionException(string requiredVersion)
+		: base(LocalizationService.Get("UpdateServiceVersionRequired", requiredVersion))
+		=> RequiredVersion = requiredVersion;
 }
