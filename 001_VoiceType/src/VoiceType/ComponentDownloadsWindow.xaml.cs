@@ -158,7 +158,7 @@ public partial class ComponentDownloadsWindow : Window
             applicationDirectory, cudaStorage.EffectiveDirectory, toolkitRoots);
         // Installed CUDA gets an empty package list, so checking it adds nothing to the selected
         // total or the download.
-        if (missingCuda.AllPresent)
+        if (missingCuda.FilesReady)
         {
             AddBackend(cudaName, installed, [], false, cudaTooltip);
         }
@@ -176,10 +176,10 @@ public partial class ComponentDownloadsWindow : Window
             // When the toolkit is already installed on the system the row is still offered but not
             // pre-selected.
             var cudaUnavailable = !hasCuda ? unavailable + " · " + cudaStatus :
-                missingCuda.Installed ? LocalizationService.Get("ComponentCudaSystem") + " · " + cudaStatus :
+                missingCuda.ToolkitReady ? LocalizationService.Get("ComponentCudaSystem") + " · " + cudaStatus :
                 cudaStatus;
             AddBackend(cudaName, cudaUnavailable, missingCuda.Packages,
-                hasCuda && !missingCuda.Installed, cudaTooltip);
+                hasCuda && !missingCuda.ToolkitReady, cudaTooltip);
         }
         return rows.ToArray();
     }

@@ -179,7 +179,7 @@ public partial class ModelStorageWindow : Window
     {
         // Relocation is refused while the bundled CUDA runtime is the effective backend, because
         // its loaded DLLs cannot be moved; the user must switch backend and restart first.
-        if (AppPaths.CudaRuntime.Source == CudaRuntimeSource.Application &&
+        if (AppPaths.CudaRuntime.Source == CudaRuntimeSource.Bundled &&
             WhisperRuntimeConfigurator.EffectiveBackend == WhisperAccelerationBackend.Cuda)
         {
             ThemedMessageBox.Show(L(

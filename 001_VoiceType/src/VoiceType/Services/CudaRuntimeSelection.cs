@@ -22,9 +22,9 @@ public sealed record CudaRuntimeSelection(
         {
             var value = Source switch
             {
-                CudaRuntimeSource.BundledRuntime when LocalizationService.IsEnglish =>
+                CudaRuntimeSource.Bundled when LocalizationService.IsEnglish =>
                     "bundled CUDA runtime " + FormatVersion(ToolkitVersion),
-                CudaRuntimeSource.BundledRuntime =>
+                CudaRuntimeSource.Bundled =>
                     "встроенный CUDA runtime " + FormatVersion(ToolkitVersion),
                 CudaRuntimeSource.InstalledToolkit when LocalizationService.IsEnglish =>
                     "installed NVIDIA CUDA Toolkit " + FormatVersion(ToolkitVersion),
@@ -53,16 +53,16 @@ public sealed record CudaRuntimeSelection(
                     LocalizationService.IsEnglish
                         ? "System NVIDIA CUDA Toolkit " + FormatVersion(ToolkitVersion) + " was detected and selected."
                         : "Обнаружен и выбран системный NVIDIA CUDA Toolkit " + FormatVersion(ToolkitVersion) + ".",
-                CudaRuntimeSource.BundledRuntime when DetectedInstalledToolkitVersion is null =>
+                CudaRuntimeSource.Bundled when DetectedInstalledToolkitVersion is null =>
                     LocalizationService.IsEnglish
                         ? "No installed NVIDIA CUDA Toolkit was found. The bundled runtime " + FormatVersion(ToolkitVersion) + " is used."
                         : "Установленный NVIDIA CUDA Toolkit не найден. Используется встроенный runtime " + FormatVersion(ToolkitVersion) + ".",
-                CudaRuntimeSource.BundledRuntime when DetectedInstalledToolkitVersion.Major != ExpectedCudaMajor =>
+                CudaRuntimeSource.Bundled when DetectedInstalledToolkitVersion.Major != ExpectedCudaMajor =>
                     LocalizationService.Get("CudaMismatchSummary",
                         FormatVersion(DetectedInstalledToolkitVersion),
                         ExpectedCudaMajor,
                         FormatVersion(ToolkitVersion)),
-                CudaRuntimeSource.BundledRuntime => LocalizationService.IsEnglish
+                CudaRuntimeSource.Bundled => LocalizationService.IsEnglish
                     ? $"NVIDIA CUDA Toolkit {FormatVersion(DetectedInstalledToolkitVersion)} was detected. It is older than the bundled runtime {FormatVersion(ToolkitVersion)}, so the bundled set is used."
                     : $"Обнаружен NVIDIA CUDA Toolkit {FormatVersion(DetectedInstalledToolkitVersion)}. Он старее встроенного runtime {FormatVersion(ToolkitVersion)}, поэтому используется встроенный комплект.",
                 _ when DetectedInstalledToolkitVersion is not null =>

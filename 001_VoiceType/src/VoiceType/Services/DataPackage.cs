@@ -7,7 +7,7 @@ namespace VoiceType.Services;
 
 public sealed record DataPackageEntry(
     string Key, long Size, uint Crc, DateTime? Modified, string? Target,
-    string OriginalIdentity, uint? OriginalCrc);
+    string OriginalIdentity, uint? OriginalCrc = null);
 
 internal static class DataFileIdentity
 {

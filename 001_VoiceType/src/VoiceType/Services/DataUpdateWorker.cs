@@ -207,14 +207,7 @@ internal static class DataUpdateWorker
                 }
                 // The pending file tells the restarted app which ack file to create; the app must
                 // write it within 30 seconds.
-                File.WriteAllText(
-                    pending,
-                    JsonSerializer.Serialize(new
-                    {
-                        ack,
-                        executable = target,
-                        version = job.Version
-                    }));
+                WritePendingStartup(pending, ack, target, job.Version);
                 File.WriteAllText(
                     Path.Combine(job.UpdatesRoot, "last-application-update.result"),
                     "OK\n" + DataPackageUpdateService.Text("VoiceType Data обновлены. Модели, библиотеки и словари готовы к работе.", "VoiceType Data updated. Models, libraries and dictionaries are ready."));
@@ -310,6 +303,22 @@ internal static class DataUpdateWorker
             }
             gate?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Written with the names ApplicationUpdateApplyService.AcknowledgeStartup reads, as the
+    /// application update script writes them.
+    /// </summary>
+    internal static void WritePendingStartup(string pending, string ack, string executable, string version)
+    {
+        File.WriteAllText(
+            pending,
+            JsonSerializer.Serialize(new
+            {
+                Ack = ack,
+                Executable = executable,
+                Version = version
+            }));
     }
 
     internal static bool OfferInterruptedRecovery()

@@ -141,10 +141,10 @@ public static class InstallationHealthCheck
         }
         string bundled = Path.Combine(installationDirectory, "Data", "Dictionaries");
         SharedDictionaryStore.Default.NormalizeLayout();
-        // User dictionaries are imported before bundled ones; both overwrite, so on a name clash
-        // the bundled copy wins.
-        SharedDictionaryStore.Default.ImportLegacy(AppPaths.UserDictionariesDirectory, overwrite: true);
-        SharedDictionaryStore.Default.ImportLegacy(bundled, overwrite: true);
+        // User dictionaries are imported before bundled ones and a usable pair already in the
+        // store is kept, so on a name clash the user's copy wins; imported files are removed.
+        SharedDictionaryStore.Default.ImportLegacy(AppPaths.UserDictionariesDirectory, true);
+        SharedDictionaryStore.Default.ImportLegacy(bundled, true);
         SharedDictionaryStore.Default.RemoveObsoleteBaselineFiles();
         SupplementalDictionaryService.InstallBundledFiles(null, true, incomingWiktionary);
         // The bundled folder is removed only once empty, so anything left unimported stays in

@@ -117,8 +117,8 @@ public sealed partial class LocalSpellChecker
             // Legacy import and cleanup run once per instance, before the first load.
             if (!_legacyChecked)
             {
-                store.ImportLegacy(AppPaths.UserDictionariesDirectory);
-                store.ImportLegacy(AppPaths.BundledDictionariesDirectory, defaultEnabled: false);
+                store.ImportLegacy(AppPaths.UserDictionariesDirectory, false);
+                store.ImportLegacy(AppPaths.BundledDictionariesDirectory, false);
                 store.RemoveObsoleteBaselineFiles();
                 _legacyChecked = true;
             }

@@ -65,8 +65,8 @@ internal static class MachineUpdateClient
         try
         {
             // An identical cache file is left untouched, which avoids a rewrite on every check.
-            if (File.Exists(path) && new FileInfo(path).Length == bytes.Length &&
-                bytes.AsSpan().SequenceEqual(await File.ReadAllBytesAsync(path, token)))
+            byte[] cached = File.Exists(path) && new FileInfo(path).Length == bytes.Length ? await File.ReadAllBytesAsync(path, token) : [];
+            if (bytes.AsSpan().SequenceEqual(cached))
                 return;
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // Writing to a unique temporary file and then moving it over the target means readers
@@ -86,6 +86,39 @@ internal static class MachineUpdateClient
             // clears leftovers from a failed write.
             try { File.Delete(temporary); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
+    }
+
+    /// <summary>
+    /// The signed catalog of the running version: the cached published catalog or the one the
+    /// installer shipped, whichever names it, else the published catalog, which must name it. The
+    /// service refuses files from any other release.
+    /// </summary>
+    internal static async Task<VerifiedUpdateRelease> ReadInstalledReleaseAsync(CancellationToken token)
+    {
+        foreach (string path in new[] { CachedCatalogPath, Path.Combine(AppPaths.ApplicationDirectory, "Data", "Components", SignedUpdateCatalog.FileName) })
+        {
+            try
+            {
+                if (!File.Exists(path) || new FileInfo(path).Length > SignedUpdateCatalog.MaximumEnvelopeSize)
+                    continue;
+                byte[] bytes = await File.ReadAllBytesAsync(path, token);
+                SignedUpdateCatalog catalog = SignedUpdateCatalog.Verify(bytes);
+                if (catalog.Version != AppVersion.Current)
+                    continue;
+                RequireInstalledService(catalog);
+                return new VerifiedUpdateRelease(bytes, catalog);
+            }
+            catch (UpdateServiceVersionException)
+            {
+                throw;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or JsonException
+                or System.Security.Cryptography.CryptographicException or FormatException)
+            {
+                // An unreadable or damaged copy is passed over; the published catalog is the last resort.
+            }
+        }
+        return await ReadReleaseAsync(ResumableComponentDownload.Client, AppVersion.Current, token);
     }
 
     internal static async Task SubmitAsync(VerifiedUpdateRelease release, PreparedDataUpdate? data, ApplicationUpdateDownloadResult? application, CancellationToken token)
@@ -151,7 +184,7 @@ internal static class MachineUpdateClient
         }
         catch (OperationCanceledException)
         {
-            throw new TimeoutException(LocalizationService.Get("NetworkIdleTimeout"));
+            throw new System.TimeoutException(LocalizationService.Get("NetworkIdleTimeout"));
         }
     }
 
