@@ -310,7 +310,7 @@ internal sealed class CatalogComponentUpdateService
         using var transaction = new DataUpdateTransaction(prepared.Directory, paths.ResolveSigned);
         transaction.Apply(prepared.Plan.Entries, null);
         transaction.Commit();
-        transaction.CleanupCommittedBackups(AppLogger.WriteRecognitionError);
+        transaction.CleanupCommittedBackups(error => AppLogger.WriteRecognitionError(error));
     }
 
     private JsonDocument ReadManifest()

@@ -160,7 +160,7 @@ internal static class DataUpdateWorker
             catch (ArgumentException)
             {
             }
-            using var transaction = new DataUpdateTransaction(stage, new DataPackagePaths(job.InstallRoot, job.CommonRoot, null));
+            using var transaction = new DataUpdateTransaction(stage, new DataPackagePaths(job.InstallRoot, job.CommonRoot, null).ResolveSigned);
             // Recovery runs before Apply so that a resumed job starts from a consistent state.
             transaction.Recover(job.Entries);
             transaction.Apply(job.Entries, null);
