@@ -92,8 +92,7 @@ internal sealed class ComponentUpdateService
                 await source.CopyToAsync(output, token);
             }
 
-            await using (FileStream archiveFile = File.OpenRead(package))
-            using (SevenZipArchive archive = SevenZipArchive.OpenArchive(archiveFile))
+            using (var archive = SevenZipArchive.OpenArchive(package))
             {
                 var entry = archive.Entries.Single(item => !item.IsDirectory
                     && DataPackagePaths.Normalize(item.Key ?? "") == SignedPackagePaths.ApplicationKey);

@@ -73,7 +73,7 @@ internal sealed class DataPackageUpdateService
             var downloads = new List<string>();
             var selected = new List<DataPackageEntry>();
             using RemoteArchiveStream remote = RemoteArchiveStream.Open(_client, _uri, token);
-            using SevenZipArchive archive = SevenZipArchive.OpenArchive(remote);
+            using var archive = SevenZipArchive.OpenArchive(remote);
             // Selective extraction needs each entry to be decodable on its own. A solid archive
             // would force the whole stream to be downloaded and decompressed.
             if (archive.IsSolid)
