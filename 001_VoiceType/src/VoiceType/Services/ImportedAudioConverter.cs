@@ -88,7 +88,7 @@ public static class ImportedAudioConverter
             disposables.Add(opus);
             return opus;
         }
-        var vorbis = new VorbisReader(packets);
+        var vorbis = new StreamDecoder(packets);
         disposables.Add(vorbis);
         return new VorbisSampleProvider(vorbis);
     }
@@ -130,10 +130,10 @@ public static class ImportedAudioConverter
         }
     }
 
-    private sealed class VorbisSampleProvider(VorbisReader reader) : ISampleProvider
+    private sealed class VorbisSampleProvider(StreamDecoder decoder) : ISampleProvider
     {
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(reader.SampleRate, reader.Channels);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(decoder.SampleRate, decoder.Channels);
 
-        public int Read(Span<float> buffer) => reader.ReadSamples(buffer);
+        public int Read(Span<float> buffer) => decoder.Read(buffer, 0, buffer.Length);
     }
 }
