@@ -53,7 +53,8 @@ public static class VulkanRuntimeDeviceProbe
                 NativeLibrary.GetExport(runtime, "ggml_backend_vk_get_device_description"));
             var output = new StringBuilder();
             var description = new byte[256];
-            for (var index = 0; index < getCount(); index++)
+            var count = getCount();
+            for (var index = 0; index < count; index++)
             {
                 Array.Clear(description);
                 getDescription(index, description, (nuint)description.Length);
