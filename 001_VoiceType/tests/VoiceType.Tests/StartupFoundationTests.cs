@@ -173,14 +173,16 @@ public sealed class InterfaceTextTests
                 keys.Add(key.Groups[1].Value);
         }
         foreach (var kind in Enum.GetNames<MicrophoneProblemKind>())
-            keys.UnionWith(["Title", "Summary", "Recommendation"].Select(part => "MicrophoneProblem" + kind + part));
+            keys.UnionWith(new[] { "Title", "Summary", "Recommendation" }.Select(part => "MicrophoneProblem" + kind + part));
         Assert.Contains("Ui0360", keys);
 
         var resources = new ResourceManager("VoiceType.Resources.Ui", typeof(LocalizationService).Assembly);
         var russian = Texts(resources.GetResourceSet(CultureInfo.InvariantCulture, true, false)!);
         var english = Texts(resources.GetResourceSet(CultureInfo.GetCultureInfo("en"), true, false)!);
-        Assert.Empty(keys.Where(key => !russian.ContainsKey(key) || !english.ContainsKey(key)));
-        Assert.Empty(russian.Keys.Where(key => !english.TryGetValue(key, out var text) || Slots(text) != Slots(russian[key])));
+        var missing = keys.Where(key => !russian.ContainsKey(key) || !english.ContainsKey(key)).ToList();
+        var mismatched = russian.Keys.Where(key => !english.TryGetValue(key, out var text) || Slots(text) != Slots(russian[key])).ToList();
+        Assert.Empty(missing);
+        Assert.Empty(mismatched);
     }
 
     private static Dictionary<string, string> Texts(ResourceSet set)
