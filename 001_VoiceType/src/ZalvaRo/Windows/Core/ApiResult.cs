@@ -5,7 +5,7 @@ public record ApiError(ApiErrorKind Kind, string Message, int Status = 0)
     /// <summary>
     /// Only these kinds are worth retrying; all other kinds count as final.
     /// </summary>
-    public bool CanRetry => Kind is ApiErrorKind.Network or ApiErrorKind.Server or ApiErrorKind.StartingUp or ApiErrorKind.BadResponse;
+    public bool CanRetry => Kind is ApiErrorKind.Offline or ApiErrorKind.Server or ApiErrorKind.Busy;
 }
 
 public sealed class ApiResult<T>

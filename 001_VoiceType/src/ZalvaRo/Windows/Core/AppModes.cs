@@ -67,7 +67,7 @@ public static class AppModes
         if (p.Length == 0 || rules is null) return fallback;
         // The first match wins; Upsert keeps a single rule per process, newest first.
         var rule = rules.FirstOrDefault(r => Normalize(r.Process) == p);
-        return rule is null ? fallback : OutputChoice.Resolve(rule.Mode);
+        return rule is null ? fallback : OutputChoice.Resolve(rule.Mode, null);
     }
 
     /// <summary>Add or replace a rule, keeping the cap.</summary>

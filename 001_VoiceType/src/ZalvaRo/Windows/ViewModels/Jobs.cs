@@ -4,9 +4,6 @@ using ZalvaRo.Windows.Core;
 
 namespace ZalvaRo.Windows.ViewModels;
 
-/// <summary>مراحل یک فایل صوتی تا تحویل متن‎.</summary>
-public enum FileStage { Estimate, Uploading, Submitting, Waiting, Done, Failed }
-
 /// <summary>
 /// یک فایل صوتی در گردش کار: انتخاب بخش → بازه و دقت → ارسال → نتیجه‎.
 /// هزینه و مدت همیشه از خود سرور می‌آیند، نه حدس کلاینت‎.
@@ -450,9 +447,7 @@ public sealed class HistoryItemVm : Observable
         else Versions.Add(v);
         // The item is copied before Outputs is replaced, so the list on the previous record isn't
         // mutated.
-        var item = Item with { };
-        item.Outputs = (Item.Outputs ?? []).Where(o => o.Mode != output.Mode || o.Language != output.Language).Append(output).ToList();
-        Item = item;
+        Item = Item with { Outputs = (Item.Outputs ?? []).Where(o => o.Mode != output.Mode || o.Language != output.Language).Append(output).ToList() };
         Raise(nameof(HasVersions));
         // TotalCharged includes output charges, so a new output changes ChargedText.
         Raise(nameof(ChargedText));

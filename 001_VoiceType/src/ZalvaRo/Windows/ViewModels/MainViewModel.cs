@@ -253,5 +253,6 @@ public sealed class MainViewModel : Observable
     /// Notifies a binding by name, so the string has to match the bound property name exactly.
     /// </summary>
     public double? UpdateProgress { get => _updateProgress; set { if (Set(ref _updateProgress, value)) Raise("IsUpdating"); } }
+    public bool IsUpdating => UpdateProgress is not null;
     public string Version => Fa.Digits(Installer.Version);
 }
