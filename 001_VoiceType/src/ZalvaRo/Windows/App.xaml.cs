@@ -87,7 +87,7 @@ public partial class App : Application
         SingleInstance.Listen(Dispatcher, onShow: () => _host.ShowMain(), onQuit: _host.Quit,
             onOpen: () => _host.OpenFiles(SingleInstance.DrainInbox()));
         // Background, post-update and file-opening launches keep the main window hidden.
-        _host.Start(startHidden: args.Contains("--background") || args.Contains("--updated") || paths.Count > 0);
+        _host.Start(background: args.Contains("--background") || args.Contains("--updated") || paths.Count > 0);
         if (args.Contains("--updated")) _host.Tray.Notify("ویس‌تایپ به‌روز شد", $"نسخه {Fa.Digits(Installer.Version)} آماده است.");
         // Drains the inbox too, so files signalled by other instances before Listen ran are not
         // lost.

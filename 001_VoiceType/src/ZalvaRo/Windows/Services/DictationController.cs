@@ -5,6 +5,8 @@ using ZalvaRo.Windows.ViewModels;
 using ZalvaRo.Windows.Views;
 
 namespace ZalvaRo.Windows.Services;
+using Native = ZalvaRo.Windows.Native.Native;
+using TriggerAction = ZalvaRo.Windows.Core.TriggerAction;
 
 /// <summary>
 /// One dictation at a time. Owns the recorder, the trigger state and the overlay choreography; the
@@ -299,7 +301,7 @@ public sealed class DictationController
         try
         {
             result = await _host.Api.DictateAsync(recording.Wav, _host.Settings.Tier, output.Mode, output.Language,
-                spokenCommands: _host.Settings.SpokenCommands, ct: cts.Token);
+                commands: _host.Settings.SpokenCommands, ct: cts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -345,10 +347,10 @@ public sealed class DictationController
             return;
         }
 
-        // Any outcome other than Inserted is reported as copied and shown for 4 s instead of 1.8
+        // Any outcome other than Pasted is reported as copied and shown for 4 s instead of 1.8
         // s.
         var couldPaste = await TextInserter.InsertAsync(text, target, _host.Settings.AutoPaste);
-        if (couldPaste == TextInserter.Outcome.Inserted)
+        if (couldPaste == InsertOutcome.Pasted)
             Overlay.ShowDone("نوشته شد", note ?? Fa.Preview(text), TimeSpan.FromSeconds(1.8));
         else
             Overlay.ShowDone("کپی شد؛ Ctrl+V بزن", note ?? Fa.Preview(text), TimeSpan.FromSeconds(4));

@@ -4,6 +4,7 @@ using System.Text;
 using ZalvaRo.Windows.Core;
 
 namespace ZalvaRo.Windows.Services;
+using Native = ZalvaRo.Windows.Native.Native;
 
 /// <summary>
 /// Remembers which window the user was last working in, so the tray menu can send its result back

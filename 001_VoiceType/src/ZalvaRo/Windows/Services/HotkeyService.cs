@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using ZalvaRo.Windows.Core;
 
 namespace ZalvaRo.Windows.Services;
+using Native = ZalvaRo.Windows.Native.Native;
 
 /// <summary>
 /// The global press-and-hold registration, plus Escape while a dictation runs. WM_HOTKEY only

@@ -1,4 +1,5 @@
 namespace ZalvaRo.Windows.Views;
+using Native = ZalvaRo.Windows.Native.Native;
 
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -81,7 +82,7 @@ public partial class ContactWindow : Window
             if (result.Error!.Kind == ApiErrorKind.Unauthorized)
             {
                 // The session is already rejected, so the server is not told about the sign-out.
-                await _host.SignOutAsync(notifyServer: false);
+                await _host.SignOutAsync(callServer: false);
                 Close();
                 _host.ShowMain();
                 return;

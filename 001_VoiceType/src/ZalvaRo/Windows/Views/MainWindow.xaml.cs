@@ -9,13 +9,13 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ZalvaRo.Windows.Core;
-using ZalvaRo.Windows.Models;
 using ZalvaRo.Windows.Services;
 using ZalvaRo.Windows.ViewModels;
 using Microsoft.Win32;
 using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace ZalvaRo.Windows.Views;
+using Native = ZalvaRo.Windows.Native.Native;
 
 public partial class MainWindow : Window
 {
@@ -64,10 +64,10 @@ public partial class MainWindow : Window
     {
         // Only restarts when the interval really differs, so a repeated notification with the same
         // value does not reset the countdown.
-        if (e.PropertyName == nameof(AppViewModel.SlideInterval)
+        if (e.PropertyName == nameof(MainViewModel.SlideInterval)
             && _slideTimer != null && _slideTimer.Interval != _host.Vm.SlideInterval)
             StartSlideTimer();
-        if (e.PropertyName == nameof(AppViewModel.View))
+        if (e.PropertyName == nameof(MainViewModel.View))
         {
             if (_host.Vm.View == AppView.Login) ResetLogin();
             // Leaving History stops playback and closes any open delete confirmation, so neither

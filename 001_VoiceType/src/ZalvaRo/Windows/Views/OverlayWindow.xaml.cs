@@ -9,6 +9,7 @@ using ZalvaRo.Windows.Core;
 using ZalvaRo.Windows.Services;
 
 namespace ZalvaRo.Windows.Views;
+using Native = ZalvaRo.Windows.Native.Native;
 
 /// <summary>
 /// The recording pill overlay: a borderless, topmost window with no activate

@@ -6,6 +6,7 @@ using ZalvaRo.Windows.Services;
 using ZalvaRo.Windows.ViewModels;
 
 namespace ZalvaRo.Windows.Views;
+using Native = ZalvaRo.Windows.Native.Native;
 
 /// <summary>
 /// Borderless popup menu that appears at the mouse position on tray
