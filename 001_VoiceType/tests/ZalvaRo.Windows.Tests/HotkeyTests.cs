@@ -1,0 +1,53 @@
+using ZalvaRo.Windows.Core;
+
+namespace ZalvaRo.Windows.Tests;
+
+public class HotkeyTests
+{
+    [Theory]
+    [InlineData(HotkeyModifiers.Control | HotkeyModifiers.Shift, 0x20, true)] // Ctrl+Shift+Space
+    [InlineData(HotkeyModifiers.None, 0x70, true)]                          // F1 alone
+    [InlineData(HotkeyModifiers.None, 0x13, true)]                          // Pause alone
+    [InlineData(HotkeyModifiers.Alt, 0x51, true)]                           // Alt+Q
+    [InlineData(HotkeyModifiers.None, 0x41, false)]                         // A alone
+    [InlineData(HotkeyModifiers.Shift, 0x41, false)]                        // Shift+A types a capital
+    [InlineData(HotkeyModifiers.Control, 0x43, false)]                      // Ctrl+C
+    [InlineData(HotkeyModifiers.Alt, 0x73, false)]                          // Alt+F4
+    [InlineData(HotkeyModifiers.Control, 0x0D, false)]                      // Ctrl+Enter
+    [InlineData(HotkeyModifiers.Control, 0xA5, false)]                      // unnamed key
+    public void Validate_refuses_bad_hotkeys(HotkeyModifiers modifiers, int vk, bool ok) =>
+        Assert.Equal(ok, new HotkeyGesture(modifiers, vk).Validate() is null);
+
+    [Fact]
+    public void Gesture_text_parses_back()
+    {
+        var gesture = new HotkeyGesture(HotkeyModifiers.Shift | HotkeyModifiers.Control, 0x75);
+        Assert.True(HotkeyGesture.TryParse(gesture.ToString(), out var parsed));
+        Assert.Equal(gesture, parsed);
+        Assert.False(HotkeyGesture.TryParse("Ctrl+Shift", out _));
+    }
+
+    private static readonly DateTimeOffset T0 = DateTimeOffset.UnixEpoch;
+
+    [Fact]
+    public void Hold_dictates_while_the_key_is_down()
+    {
+        var trigger = new PressTrigger();
+        Assert.Equal(TriggerAction.Start, trigger.Pressed(T0));
+        Assert.Equal(TriggerAction.None, trigger.Pressed(T0.AddMilliseconds(100))); // key repeat
+        Assert.Equal(TriggerAction.Stop, trigger.Released(T0 + PressTrigger.HoldThreshold));
+        Assert.False(trigger.IsActive);
+    }
+
+    [Fact]
+    public void Tap_latches_until_the_next_press()
+    {
+        var trigger = new PressTrigger();
+        Assert.Equal(TriggerAction.Start, trigger.Pressed(T0));
+        Assert.Equal(TriggerAction.None, trigger.Released(T0.AddMilliseconds(399)));
+        Assert.True(trigger.IsLatched);
+        Assert.Equal(TriggerAction.Stop, trigger.Pressed(T0.AddSeconds(5)));
+        Assert.Equal(TriggerAction.None, trigger.Released(T0.AddSeconds(5.1)));
+        Assert.False(trigger.IsActive);
+    }
+}
