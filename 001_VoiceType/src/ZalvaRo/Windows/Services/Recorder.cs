@@ -55,8 +55,8 @@ public sealed class Recorder : IDisposable
             _peak = 0;
         }
 
-        // Built with no synchronization context, so RecordingStopped is raised on the capture
-        // thread and Stop can wait for the last buffer even when called from the UI thread.
+        // Built and started with no synchronization context, so RecordingStopped is raised on the
+        // capture thread and Stop can wait for the last buffer even when called from the UI thread.
         var context = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(null);
         try
@@ -67,13 +67,8 @@ public sealed class Recorder : IDisposable
                 WaveFormat = new WaveFormat(SampleRate, 16, 1),
                 BufferMilliseconds = 50,
             };
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(context); }
-        _wave.DataAvailable += OnData;
-        _wave.RecordingStopped += (_, _) => _stopped.Set();
-
-        try
-        {
+            _wave.DataAvailable += OnData;
+            _wave.RecordingStopped += (_, _) => _stopped.Set();
             _stopped.Reset();
             _wave.StartRecording();
         }
@@ -83,6 +78,7 @@ public sealed class Recorder : IDisposable
             _stopped.Set();
             throw new RecorderException("میکروفون باز نشد؛ دسترسی برنامه‌ها به میکروفون را بررسی کن.");
         }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
         IsRecording = true;
     }
 
