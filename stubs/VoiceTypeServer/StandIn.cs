@@ -292,6 +292,10 @@ public static class StandIn
             }
         });
 
+        // The browser pages the program opens (wallet, windows download, app): nothing to pay or download here.
+        app.MapGet("{page:regex(^(wallet|windows|app)$)}", (string page) =>
+            Results.Text($"VoiceType stand-in server: no '{page}' page here. Wallets are topped up only through POST stub/topup."));
+
         // The transcription worker: one job at a time, in the order they were queued.
         app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
         {
