@@ -22,7 +22,6 @@ public static class ShellMenu
             {
                 using var key = Registry.CurrentUser.CreateSubKey(VerbKey(extension));
                 key.SetValue("", "تبدیل به متن با ویس‌تایپ");
-                key.SetValue("Icon", $"\"{exePath}\"");
                 // Multi-select starts one process per file; each reaches the running copy.
                 using var command = key.CreateSubKey("command");
                 command.SetValue("", $"\"{exePath}\" --transcribe \"%1\"");
