@@ -1489,8 +1489,8 @@ public partial class MainWindow
         RecordButtonText.Text = L(TranslateTaskRadioButton.IsChecked == true
             ? "Начать перевод"
             : "Начать запись");
-        // FindResource is used here while StartRecording uses ThemeService for the same brush key.
-        RecordButton.Background = (Brush)FindResource("AccentBrush");
+        // The XAML's dynamic reference is restored, so the idle button follows later theme changes.
+        RecordButton.SetResourceReference(BackgroundProperty, "AccentBrush");
         CancelRecognitionButton.Visibility = Visibility.Collapsed;
         RecordButton.IsEnabled = _modelManager.IsModelReady;
         ClearButton.IsEnabled = true;

@@ -25,7 +25,7 @@ internal static class DataUpdateWorker
     internal static ApplicationUpdateApplyResult TryStart(
         PreparedDataUpdate prepared,
         ApplicationUpdateDownloadResult? application,
-        string version)
+        string? version)
     {
         try
         {
