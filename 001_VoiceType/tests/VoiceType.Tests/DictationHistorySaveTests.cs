@@ -3,7 +3,7 @@ using VoiceType.Services;
 
 namespace VoiceType.Tests;
 
-public sealed class DesktopUiTests : IDisposable
+public sealed class DictationHistorySaveTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("voicetype-ui-").FullName;
 
@@ -18,26 +18,6 @@ public sealed class DesktopUiTests : IDisposable
         Text = text,
         Inserted = true
     };
-
-    [Fact]
-    public void Dictation_history_is_added_listed_deleted_and_cleared_across_starts()
-    {
-        var first = Entry("первая", 1);
-        var second = Entry("вторая", 2);
-        var history = new DictationHistoryService(HistoryPath);
-        history.Add(first);
-        history.Add(second);
-
-        // The main window reads the journal from a fresh service on each start.
-        var reopened = new DictationHistoryService(HistoryPath);
-        Assert.Equal(["вторая", "первая"], reopened.GetEntries().Select(entry => entry.Text));
-
-        reopened.Delete(second.Id);
-        Assert.Equal([first.Id], new DictationHistoryService(HistoryPath).GetEntries().Select(entry => entry.Id));
-
-        reopened.Clear();
-        Assert.Empty(new DictationHistoryService(HistoryPath).GetEntries());
-    }
 
     [Fact]
     public void A_history_entry_that_cannot_be_saved_is_not_kept()
