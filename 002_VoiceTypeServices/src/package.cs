@@ -64,8 +64,8 @@ internal sealed record SignedUpdateCatalog(string Version, IReadOnlyList<SignedU
         {
             if (source is null || !Uri.TryCreate(source.Url, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps || !uri.IsDefaultPort
                 || uri.UserInfo.Length > 0 || uri.Fragment.Length > 0
-                || uri.Host is not ("github.com" or "huggingface.co" or "developer.download.nvidia.com" or "api.nuget.org" or "components.voicetype.example")
-                || uri.Host == "components.voicetype.example" && uri.AbsolutePath != "/pub/VoiceType/VoiceType-Components.zip" || source.Size is < 1 or > 8_000_000_000
+                || uri.Host is not ("github.com" or "huggingface.co" or "developer.download.nvidia.com" or "api.nuget.org" or "downloads.example")
+                || uri.Host == "downloads.example" && uri.AbsolutePath != "/pub/VoiceType/VoiceType-Components.zip" || source.Size is < 1 or > 8_000_000_000
                 || source.Sha256 is not { Length: 64 } || !source.Sha256.All(Uri.IsHexDigit) || source.Members is not { Count: > 0 }) throw new InvalidDataException("Invalid component download source.");
             foreach (var (key, targetHash) in source.Members)
             {
