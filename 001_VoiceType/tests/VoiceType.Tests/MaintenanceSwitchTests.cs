@@ -19,8 +19,9 @@ public class MaintenanceSwitchTests
     [Fact]
     public void Storage_worker_refuses_a_result_path_that_leaves_temp_and_writes_nothing()
     {
-        // Starts with the TEMP path as text but resolves to the writable test output folder.
-        string result = Path.Combine(Path.GetTempPath(), Path.GetRelativePath(Path.GetTempPath(), AppContext.BaseDirectory),
+        // Starts with the TEMP path as text but resolves to the user's profile, outside TEMP.
+        string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string result = Path.Combine(Path.GetTempPath(), Path.GetRelativePath(Path.GetTempPath(), profile),
             "VoiceType-" + Guid.NewGuid().ToString("N") + ".result");
         string[] args = ["--local-storage-maintenance", LocalStorageManagementService.RemoveBundledCudaCommand, result];
 
