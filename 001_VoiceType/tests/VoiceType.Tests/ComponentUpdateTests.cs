@@ -174,55 +174,57 @@ public sealed class ComponentUpdateTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, bytes);
     }
+}
 
-    /// <summary>
-    /// Serves one file on 127.0.0.1 with ranged replies and a changeable ETag.
-    /// </summary>
-    private sealed class FileServer : IDisposable
+/// <summary>
+/// Serves one file on 127.0.0.1 with ranged replies and a changeable ETag, noting each Range asked for.
+/// </summary>
+internal sealed class FileServer : IDisposable
+{
+    private readonly HttpListener listener = new();
+    private readonly byte[] content;
+
+    internal FileServer(byte[] content)
     {
-        private readonly HttpListener listener = new();
-        private readonly byte[] content;
+        this.content = content;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Uri = new Uri($"http://127.0.0.1:{port}/file.bin");
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
 
-        internal FileServer(byte[] content)
+    internal Uri Uri { get; }
+    internal string ETag { get; set; } = "\"first\"";
+    internal List<string?> Ranges { get; } = [];
+
+    public void Dispose() => listener.Close();
+
+    private async Task ServeAsync()
+    {
+        while (listener.IsListening)
         {
-            this.content = content;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Uri = new Uri($"http://127.0.0.1:{port}/file.bin");
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        internal Uri Uri { get; }
-        internal string ETag { get; set; } = "\"first\"";
-
-        public void Dispose() => listener.Close();
-
-        private async Task ServeAsync()
-        {
-            while (listener.IsListening)
+            HttpListenerContext context;
+            try { context = await listener.GetContextAsync(); }
+            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
+            HttpListenerResponse response = context.Response;
+            response.Headers["ETag"] = ETag;
+            lock (Ranges) Ranges.Add(context.Request.Headers["Range"]);
+            long from = 0, to = content.Length - 1;
+            if (context.Request.Headers["Range"] is { } range)
             {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-                HttpListenerResponse response = context.Response;
-                response.Headers["ETag"] = ETag;
-                long from = 0, to = content.Length - 1;
-                if (context.Request.Headers["Range"] is { } range)
-                {
-                    string[] bounds = range["bytes=".Length..].Split('-');
-                    from = long.Parse(bounds[0]);
-                    to = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), to) : to;
-                    response.StatusCode = 206;
-                    response.Headers["Content-Range"] = $"bytes {from}-{to}/{content.Length}";
-                }
-                response.ContentLength64 = to - from + 1;
-                await response.OutputStream.WriteAsync(content.AsMemory((int)from, (int)(to - from + 1)));
-                response.Close();
+                string[] bounds = range["bytes=".Length..].Split('-');
+                from = long.Parse(bounds[0]);
+                to = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), to) : to;
+                response.StatusCode = 206;
+                response.Headers["Content-Range"] = $"bytes {from}-{to}/{content.Length}";
             }
+            response.ContentLength64 = to - from + 1;
+            await response.OutputStream.WriteAsync(content.AsMemory((int)from, (int)(to - from + 1)));
+            response.Close();
         }
     }
 }

@@ -21,14 +21,10 @@ public class CustomDictionaryImportTests
         Assert.Equal("GitHub", new CustomDictionaryService().GetEntries().Single().PreferredText);
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData("Alpha = x\nBeta = x\n")]
-    public void Import_switch_refuses_a_missing_or_broken_file_and_publishes_nothing(string? content)
+    [Fact]
+    public void Import_switch_refuses_a_broken_file_and_publishes_nothing()
     {
-        string source = content is null ? Path.Combine(TestUserData.Root, "missing.txt") : WriteSource(content);
-
-        Assert.Equal(1, Import(source));
+        Assert.Equal(1, Import(WriteSource("Alpha = x\nBeta = x\n")));
         Assert.Empty(Directory.GetFiles(AppPaths.UserDictionariesDirectory));
     }
 

@@ -36,4 +36,23 @@ public class DictationHistoryTests
         Assert.Equal(300, entries.Count);
         Assert.Equal("text 1", entries[^1].Text);
     }
+
+    [Fact]
+    public void A_history_entry_that_cannot_be_saved_is_not_kept()
+    {
+        var history = new DictationHistoryService();
+        history.Add(new DictationHistoryEntry { Text = "сохранена" });
+        // A directory where the side file goes makes the write fail.
+        var side = Directory.CreateDirectory(AppPaths.DictationHistoryFilePath + ".tmp");
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => history.Add(new DictationHistoryEntry { Text = "потеряна" }));
+        }
+        finally
+        {
+            side.Delete();
+        }
+
+        Assert.Equal(["сохранена"], history.GetEntries().Select(entry => entry.Text));
+    }
 }

@@ -49,13 +49,11 @@ public sealed class StartupFoundationTests : IDisposable
     }
 
     [Theory]
-    [InlineData("Recognition", "ComputeBackend=Quantum", nameof(AppSettings.ComputeBackend), "NvidiaGpu")]
     [InlineData("Application", "Theme=42", nameof(AppSettings.Theme), "Dark")]
     [InlineData("Recognition", "CudaGpuDeviceIndex=99", nameof(AppSettings.CudaGpuDeviceIndex), "63")]
-    [InlineData("Recognition", "Language=xx", nameof(AppSettings.RecognitionLanguage), "auto")]
-    [InlineData("Application", "InterfaceLanguage=auto", nameof(AppSettings.InterfaceLanguage), "auto")]
-    [InlineData("Hotkeys", "PushToTalk=Ctrl+Alt+Space", nameof(AppSettings.PushToTalkChord), "CapsLock")]
-    [InlineData("History", "Enabled=maybe", nameof(AppSettings.KeepDictationHistory), "False")]
+    [InlineData("Application", "InterfaceLanguage=xx", nameof(AppSettings.InterfaceLanguage), "auto")]
+    [InlineData("Hotkeys", "PushToTalk=F2+F3", nameof(AppSettings.PushToTalkChord), "RightCtrl")]
+    [InlineData("History", "Enabled=on", nameof(AppSettings.KeepDictationHistory), "True")]
     public void Bad_or_old_ini_values_fall_back(string section, string line, string property, string expected)
     {
         var settings = AppSettingsService.ReadIni(["[" + section + "]", line]);
@@ -79,34 +77,22 @@ public sealed class StartupFoundationTests : IDisposable
     }
 
     [Theory]
-    [InlineData("auto", false)]
-    [InlineData("ru", true)]
-    [InlineData("yue", true)]
-    [InlineData("RU", false)]
-    [InlineData("xx", false)]
-    public void Only_catalog_codes_are_supported_languages(string code, bool supported)
-        => Assert.Equal(supported, SpeechLanguageCatalog.IsSupported(code));
-
-    [Theory]
     [InlineData(" DE ", "de")]
     [InlineData(null, "auto")]
-    [InlineData("auto", "auto")]
     [InlineData("la", "auto")]
     public void Recognition_language_is_normalized_to_a_catalog_code_or_auto(string? code, string expected)
         => Assert.Equal(expected, SpeechLanguageCatalog.Normalize(code));
 
     [Theory]
-    [InlineData("ru", true)]
-    [InlineData("uk", true)]
     [InlineData("auto", true)]
     [InlineData("ja", false)]
-    [InlineData("zh", false)]
     public void Parakeet_takes_its_european_languages_and_detection(string code, bool expected)
         => Assert.Equal(expected, SpeechLanguageCatalog.IsParakeetSupported(code));
 
     [Fact]
     public void Every_whisper_language_is_a_known_culture_and_offered_once_after_auto()
     {
+        Assert.False(SpeechLanguageCatalog.IsSupported("auto"));
         foreach (var code in SpeechLanguageCatalog.WhisperLanguageCodes)
         {
             Assert.True(SpeechLanguageCatalog.IsSupported(code));

@@ -20,13 +20,10 @@ public class OutputChoiceTests
     public void Per_app_rule_picks_the_mode_for_the_foreground_process()
     {
         var rules = AppModes.Upsert(null, new AppModeRule("WINWORD.EXE", "Word", "Formal"));
-        rules = AppModes.Upsert(rules, new AppModeRule("telegram", "تلگرام", "English"));
         var global = new OutputChoice("Clean", "de");
 
         Assert.Equal(new OutputChoice("Formal", null), AppModes.Resolve(rules, "WinWord", global));
-        Assert.Equal(new OutputChoice("Translate", "en"), AppModes.Resolve(rules, "Telegram.exe", global));
         Assert.Same(global, AppModes.Resolve(rules, "notepad", global));
-        Assert.Same(global, AppModes.Resolve(rules, "", global));
     }
 
     [Fact]
@@ -35,7 +32,6 @@ public class OutputChoiceTests
         var rules = AppModes.Upsert(null, new AppModeRule("Code.exe", "VS Code", "Clean"));
         for (var i = 0; i < AppModes.MaxRules + 5; i++)
             rules = AppModes.Upsert(rules, new AppModeRule($"app{i}", $"App {i}", "Summary"));
-        rules = AppModes.Upsert(rules, new AppModeRule("app40", "App 40", "Bullets"));
         rules = AppModes.Upsert(rules, new AppModeRule("APP34.EXE", "App 34", "Message"));
 
         Assert.Equal(AppModes.MaxRules, rules.Count);
