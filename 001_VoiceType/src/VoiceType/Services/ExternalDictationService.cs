@@ -58,7 +58,7 @@ internal sealed class ExternalDictationService : IDisposable
         var application = GetProcessName(processId);
         var title = new StringBuilder(512);
         GetWindowText(window, title, title.Capacity);
-        return new ExternalDictationTarget(window, processId,
+        return new ExternalDictationTarget(window,
             title.Length > 0 ? title.ToString() : application, application);
     }
 
