@@ -4,5 +4,4 @@ namespace VoiceType.Services;
 /// Whisper failed on a GPU (driver, video memory, runtime). The main window then skips the other
 /// Whisper candidates on the same device.
 /// </summary>
-public sealed class WhisperGpuException(string message, Exception? innerException = null)
-    : InvalidOperationException(message, innerException);
+public sealed class WhisperGpuException(string message) : InvalidOperationException(message);
