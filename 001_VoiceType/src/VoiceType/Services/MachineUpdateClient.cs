@@ -99,7 +99,7 @@ internal static class MachineUpdateClient
         {
             try
             {
-                if (!File.Exists(path) || new FileInfo(path).Length > SignedUpdateCatalog.MaximumEnvelopeSize)
+                if (!File.Exists(path))
                     continue;
                 byte[] bytes = await File.ReadAllBytesAsync(path, token);
                 SignedUpdateCatalog catalog = SignedUpdateCatalog.Verify(bytes);
