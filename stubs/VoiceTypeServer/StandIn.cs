@@ -354,7 +354,7 @@ public static class StandIn
     }
 
     record PhoneBody(string? Phone);
-    record VerifyBody(string? Phone, string? Code, string? DeviceName, string? Platform);
+    record VerifyBody(string? Phone, string? Code);
     record EnqueueBody(string? Tier, double? Start, double? End);
     record FeedbackBody(string? Kind, string? Message, string? Contact, string? Platform, string? AppVersion, string? DeviceInfo);
     record TextBody(string? Text);
