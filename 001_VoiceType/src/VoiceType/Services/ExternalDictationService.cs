@@ -270,7 +270,7 @@ internal sealed class ExternalDictationService : IDisposable
     private static extern bool UnhookWinEvent(nint hook);
 
     [DllImport("user32.dll")]
-    private static extern nint GetForegroundWindow();
+    internal static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint window);
@@ -306,7 +306,7 @@ internal sealed class ExternalDictationService : IDisposable
     private static extern bool PostMessage(nint window, uint message, nint first, nint second);
 
     [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int key);
+    internal static extern short GetAsyncKeyState(int key);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, Input[] inputs, int size);

@@ -85,7 +85,7 @@ internal sealed class GlobalPushToTalkService : IDisposable
         }
 
         if (_layoutCorrectionShortcutEnabled &&
-            _doubleShift.Process(key.Key, down, key.Time, GetForegroundWindow(), OtherModifierDown()))
+            _doubleShift.Process(key.Key, down, key.Time, ExternalDictationService.GetForegroundWindow(), OtherModifierDown()))
         {
             var focus = ExternalDictationService.CaptureKeyboardFocus();
             LayoutCorrectionRequest request;
@@ -132,7 +132,7 @@ internal sealed class GlobalPushToTalkService : IDisposable
         // Ctrl, Alt, left and right Windows keys; Shift is the gesture itself.
         foreach (var key in new[] { 0x11, 0x12, 0x5B, 0x5C })
         {
-            if ((GetAsyncKeyState(key) & 0x8000) != 0)
+            if ((ExternalDictationService.GetAsyncKeyState(key) & 0x8000) != 0)
                 return true;
         }
         return false;
@@ -161,10 +161,4 @@ internal sealed class GlobalPushToTalkService : IDisposable
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern nint GetModuleHandle(string? name);
-
-    [DllImport("user32.dll")]
-    private static extern nint GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    private static extern short GetAsyncKeyState(int key);
 }
