@@ -67,6 +67,20 @@ public class RecognitionTests : IDisposable {
     }
 
     [Fact]
+    public void Voice_activity_model_shipped_beside_the_program_is_used_after_a_move_to_an_empty_folder() {
+        string bundled = Path.Combine(AppPaths.ApplicationDirectory, "Data", "Vad", "ggml-silero-v6.2.0.bin");
+        Directory.CreateDirectory(Path.GetDirectoryName(bundled)!);
+        File.WriteAllBytes(bundled, [1]);
+        try {
+            RelocatedStorageResolver.Register(AppPaths.CommonDataDirectory, RelocatedStorageResolver.VoiceActivityId, _directory);
+            Assert.Equal(bundled, AppPaths.VadModelPath);
+        } finally {
+            File.Delete(bundled);
+            File.Delete(Path.Combine(AppPaths.CommonDataDirectory, "storage-locations.json"));
+        }
+    }
+
+    [Fact]
     public async Task Download_resumes_from_the_partial_file_and_is_refused_on_a_wrong_hash() {
         var content = RandomNumberGenerator.GetBytes(300_000);
         using var server = new FileServer(content);

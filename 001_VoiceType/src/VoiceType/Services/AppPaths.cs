@@ -16,8 +16,7 @@ public static class AppPaths
     /// </summary>
     public static string ApplicationDirectory { get; } = ResolveApplicationDirectory();
     public static string UserDataDirectory { get; } = ResolveUserDataDirectory();
-    public static string CommonDataDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VoiceType");
+    public static string CommonDataDirectory { get; } = ResolveCommonDataDirectory();
     public static string ConfigDirectory { get; } = Path.Combine(UserDataDirectory, "Config");
     public static string LogsDirectory { get; } = Path.Combine(UserDataDirectory, "Logs");
     public static string HistoryDirectory { get; } = Path.Combine(UserDataDirectory, "History");
@@ -54,7 +53,7 @@ public static class AppPaths
         bool currentModelExists = File.Exists(Path.Combine(current.EffectiveDirectory, "ggml-silero-v6.2.0.bin"));
         return current.UnavailableTarget is null && !currentModelExists
             && File.Exists(Path.Combine(bundledDirectory, "ggml-silero-v6.2.0.bin"))
-            ? RelocatedStorageResolver.ResolveVoiceActivity(bundledDirectory, CommonDataDirectory, allowDriveDiscovery: false)
+            ? new StorageDirectoryResolution(bundledDirectory, bundledDirectory, false, false)
             : current;
     }
     public static string EffectiveVadDirectory => VadLocation.EffectiveDirectory;
@@ -216,6 +215,16 @@ public static class AppPaths
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "VoiceType");
     }
+
+    /// <summary>
+    /// A test run whose user data is redirected keeps the common data beside it, in the same
+    /// dedicated temporary directory, so a test cannot write into the machine's shared folder.
+    /// </summary>
+    private static string ResolveCommonDataDirectory() =>
+        System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name == "VoiceType.Tests" &&
+        AppContext.GetData("VoiceType.Tests.UserDataDirectory") is string
+            ? Path.Combine(Path.GetDirectoryName(UserDataDirectory)!, "CommonData")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VoiceType");
 
     private static string ResolveWhisperDirectory(ComputeBackend backend)
     {
