@@ -92,6 +92,13 @@ public partial class App : Application
             return;
         }
 
+        // Class handlers apply to every Window in the process, including dialogs shown
+        // before the main window, such as the interrupted-update offer below. Passing true makes
+        // them fire even when the event is already handled.
+        EventManager.RegisterClassHandler(
+            typeof(Window), Keyboard.PreviewKeyDownEvent, new KeyEventHandler(Window_PreviewKeyDown), true);
+        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(Window_Loaded), true);
+
         // If the user chooses interrupted-update recovery, this launch exits quietly with 0 before
         // taking the update gate or the instance lock.
         if (DataUpdateWorker.OfferInterruptedRecovery())
@@ -138,11 +145,6 @@ public partial class App : Application
         // The language is first initialized with "auto" so the startup-failure message can be
         // translated. It is re-initialized from saved settings once those load.
         LocalizationService.Initialize("auto");
-        // Class handlers apply to every Window in the process, including dialogs. Passing true
-        // makes them fire even when the event is already handled.
-        EventManager.RegisterClassHandler(
-            typeof(Window), Keyboard.PreviewKeyDownEvent, new KeyEventHandler(Window_PreviewKeyDown), true);
-        EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(Window_Loaded), true);
 
         try
         {
