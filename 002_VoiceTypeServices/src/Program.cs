@@ -93,7 +93,7 @@ namespace VoiceType.Services {
                 RecoverInterruptedUpdates();
                 MachineUpdateLocations.RequireProtectedPath(stage);
                 Directory.CreateDirectory(stage);
-                (SignedUpdateCatalog catalog, DataPackageEntry[] entries) = await ReceiveAsync(pipe, stage, receiveTimeout.Token);
+                (SignedUpdateCatalog catalog, DataPackageEntry[] entries, byte[] envelope) = await ReceiveAsync(pipe, stage, receiveTimeout.Token);
                 // The recovery record is written before the client is acknowledged, so every
                 // acknowledged id has a record that recovery can act on.
                 WriteJson(recovery, entries);
@@ -109,6 +109,10 @@ namespace VoiceType.Services {
                 // This is checked before Apply so that it still compares against the old installed
                 // manifest.
                 bool dataChanged = !MatchesInstalledFile(catalog.Files.Single(file => file.Key == "Data/Components/component-manifest.json"), true);
+                // The release record's path is checked before Apply too, so a link there refuses the
+                // update before any file changes.
+                string releaseRecord = Path.Combine(MachineUpdateLocations.ProgramDirectory, "Data", "Components", SignedUpdateCatalog.FileName);
+                MachineUpdateLocations.RequireProtectedPath(releaseRecord);
                 using var transaction = new DataUpdateTransaction(stage, SignedPackagePaths.ResolveProtected);
                 transaction.Apply(entries);
                 // The required files are checked while the transaction can still roll back, so a
@@ -116,6 +120,8 @@ namespace VoiceType.Services {
                 VerifyRequiredFiles(catalog, dataChanged);
                 transaction.Commit();
                 committed = true;
+                // The applied release's envelope becomes the installation's release record.
+                DataUpdateTransaction.StoreReleaseRecord(releaseRecord, envelope, WriteFailure);
                 // The stage and recovery record are removed only once the committed backups are
                 // cleaned up; otherwise startup recovery retries the cleanup.
                 if (transaction.CleanupCommittedBackups(WriteFailure)) RemoveStage(stage, recovery);
@@ -133,7 +139,7 @@ namespace VoiceType.Services {
             }
         }
 
-        private static async Task<(SignedUpdateCatalog Catalog, DataPackageEntry[] Entries)> ReceiveAsync(Stream pipe, string stage, CancellationToken token) {
+        private static async Task<(SignedUpdateCatalog Catalog, DataPackageEntry[] Entries, byte[] Envelope)> ReceiveAsync(Stream pipe, string stage, CancellationToken token) {
             int length = await ReadNumberAsync(pipe, token);
             // The signed envelope must be 1 to 160000 bytes before any allocation sized by the
             // client.
@@ -181,7 +187,7 @@ namespace VoiceType.Services {
                     expected.Key, expected.Size, DataFileCrc.Compute(payload, token), null, target,
                     DataFileIdentity.Get(target), File.Exists(target) ? DataFileCrc.Compute(target, token) : null));
             }
-            return (catalog, entries.ToArray());
+            return (catalog, entries.ToArray(), envelope);
         }
 
         private static void VerifyRequiredFiles(SignedUpdateCatalog catalog, bool dataChanged) {

@@ -782,7 +782,7 @@ public partial class SettingsWindow : Window
             else
             {
                 result = DataUpdateWorker.TryStart(
-                    prepared, downloaded, application?.VersionText);
+                    prepared, downloaded, application?.VersionText, release.Envelope);
             }
 
             started = result.Started;

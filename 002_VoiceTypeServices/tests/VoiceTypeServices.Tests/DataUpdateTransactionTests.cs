@@ -48,10 +48,20 @@ public sealed class DataUpdateTransactionTests : IDisposable {
             transaction.Commit();
             Assert.True(transaction.CleanupCommittedBackups(errors.Add));
         }
+        // As in the service and the per-user worker: the applied release replaces the record of the
+        // one installed before.
+        string record = Resolve("Data/Components/" + SignedUpdateCatalog.FileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(record)!);
+        File.WriteAllText(record, "older release");
+        DataUpdateTransaction.StoreReleaseRecord(record, [1, 2, 3], errors.Add);
         Assert.Empty(errors);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(record));
         Assert.Equal("new words", File.ReadAllText(Resolve(Dictionary)));
         Assert.Equal("model", File.ReadAllText(Resolve(Model)));
-        Assert.Equal(2, Directory.GetFiles(Installed, "*", SearchOption.AllDirectories).Length);
+        Assert.Equal(3, Directory.GetFiles(Installed, "*", SearchOption.AllDirectories).Length);
+        // A record that can't be written is reported, not thrown: the update has committed.
+        DataUpdateTransaction.StoreReleaseRecord(Path.Combine(record, "x"), [1], errors.Add);
+        Assert.IsAssignableFrom<IOException>(Assert.Single(errors));
         Assert.True(File.Exists(Path.Combine(stage, "committed.json")));
         DataUpdateStaging.DeleteStage(stage, Updates);
         Assert.False(Directory.Exists(stage));

@@ -45,4 +45,5 @@ internal sealed record DataUpdateJob(
     string Version,
     bool English,
     IReadOnlyList<DataPackageEntry> Entries,
-    string? InterfaceLanguage = null);
+    string? InterfaceLanguage = null,
+    byte[]? Release = null);

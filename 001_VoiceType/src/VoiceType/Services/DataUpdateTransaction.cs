@@ -151,6 +151,27 @@ internal sealed class DataUpdateTransaction : IDisposable
     }
 
     /// <summary>
+    /// Stores the signed envelope of the release just committed as the installation's release
+    /// record (Data\Components\VoiceType-Release.json), which the next check reads to tell an
+    /// unedited release copy from a file edited by hand. It is written beside the record and moved
+    /// over it, so a reader never sees part of it; a failure goes to onError, since the update
+    /// itself has already committed.
+    /// </summary>
+    internal static void StoreReleaseRecord(string path, byte[] envelope, Action<Exception> onError)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path + ".incoming", envelope);
+            File.Move(path + ".incoming", path, true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            onError(exception);
+        }
+    }
+
+    /// <summary>
     /// True when the stage and its recovery record may be removed; a remaining journal still needs
     /// recovery.
     /// </summary>

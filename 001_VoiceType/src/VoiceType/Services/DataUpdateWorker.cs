@@ -25,7 +25,8 @@ internal static class DataUpdateWorker
     internal static ApplicationUpdateApplyResult TryStart(
         PreparedDataUpdate prepared,
         ApplicationUpdateDownloadResult? application,
-        string? version)
+        string? version,
+        byte[] release)
     {
         try
         {
@@ -64,7 +65,8 @@ internal static class DataUpdateWorker
                 version ?? AppVersion.Current,
                 LocalizationService.IsEnglish,
                 entries,
-                LocalizationService.CurrentLanguageCode);
+                LocalizationService.CurrentLanguageCode,
+                release);
             var jobPath = Path.Combine(prepared.Directory, "job.json");
             File.WriteAllText(jobPath, JsonSerializer.Serialize(job));
             var helper = Path.Combine(prepared.Directory, "VoiceType.exe");
@@ -227,6 +229,13 @@ internal static class DataUpdateWorker
                 }
                 // The commit happens only after the new instance has acknowledged startup.
                 transaction.Commit();
+                if (job.Release is not null)
+                {
+                    DataUpdateTransaction.StoreReleaseRecord(
+                        Path.Combine(job.InstallRoot, "Data", "Components", SignedUpdateCatalog.FileName),
+                        job.Release,
+                        error => AppLogger.WriteRecognitionError(error));
+                }
                 transaction.CleanupCommittedBackups(error => AppLogger.WriteRecognitionError(error));
                 return 0;
             }
