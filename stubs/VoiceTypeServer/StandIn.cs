@@ -1,5 +1,5 @@
-// STAND-IN for the VoiceType web backend, which can't be had (see Program.cs): the endpoints of
-// the contract in shared/gaps/second-program.md §5, with all state in memory.
+// STAND-IN for the VoiceType web backend, which can't be had (see Program.cs): the endpoints the
+// second program's VoiceTypeApi calls, with all state in memory.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Security.Cryptography;

@@ -28,8 +28,8 @@ public static class SpeechLanguageCatalog
 
     /// <summary>
     /// The 25 European languages of Parakeet TDT 0.6B v3. The model detects which of them is
-    /// spoken, so "auto" counts as supported (inferred from NemoSpeechRecognizer passing "auto"
-    /// as a null language).
+    /// spoken, so "auto" counts as supported; NemoSpeechRecognizer passes it to the model as a
+    /// null language.
     /// </summary>
     private static readonly HashSet<string> ParakeetCodes = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -4,8 +4,9 @@ namespace VoiceType.Services;
 
 /// <summary>
 /// An update is applied only over a published installation: one that holds VoiceType.exe and the
-/// signed release record its installer ships in Data/Components, from 4.1.101 on (inferred: the
-/// release from which optional components and live models are served through the signed catalog).
+/// signed release record in Data/Components (shipped by its installer, rewritten by each data
+/// update) at 4.1.101 or later, the release from which optional components and live models are
+/// served through the signed catalog.
 /// </summary>
 internal static class UpdateBaselinePolicy
 {
