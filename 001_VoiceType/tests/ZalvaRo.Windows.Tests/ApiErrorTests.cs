@@ -23,21 +23,21 @@ public class ApiErrorTests
         new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") }));
 
     [Theory]
-    [InlineData(401, """{"error":"server text"}""", ApiErrorKind.Unauthorized, "ورودت منقضی شده است. دوباره وارد شو.", false)]
-    [InlineData(402, """{"error":"کم است"}""", ApiErrorKind.InsufficientBalance, "کم است", false)]
-    [InlineData(404, "", ApiErrorKind.NotFound, "پیدا نشد.", false)]
-    [InlineData(429, "<html>", ApiErrorKind.RateLimited, "درخواست‌ها زیاد شد. چند ثانیه صبر کن.", false)]
-    [InlineData(503, """{"error":"شلوغ"}""", ApiErrorKind.Busy, "شلوغ", true)]
-    [InlineData(500, """{"error":"stack trace"}""", ApiErrorKind.Server, "خطای سرور. کمی بعد دوباره امتحان کن.", true)]
-    [InlineData(400, """{"error":"کد درست نیست"}""", ApiErrorKind.Server, "کد درست نیست", true)]
-    [InlineData(403, """{"error":42}""", ApiErrorKind.Server, "درخواست انجام نشد.", true)]
-    [InlineData(200, "null", ApiErrorKind.Server, "پاسخ سرور قابل خواندن نبود.", true)]
-    public async Task Status_maps_to_error_kind_and_retry(int status, string body, ApiErrorKind kind, string message, bool canRetry)
+    [InlineData(401, """{"error":"server text"}""", (int)ApiErrorKind.Unauthorized, "ورودت منقضی شده است. دوباره وارد شو.", false)]
+    [InlineData(402, """{"error":"کم است"}""", (int)ApiErrorKind.InsufficientBalance, "کم است", false)]
+    [InlineData(404, "", (int)ApiErrorKind.NotFound, "پیدا نشد.", false)]
+    [InlineData(429, "<html>", (int)ApiErrorKind.RateLimited, "درخواست‌ها زیاد شد. چند ثانیه صبر کن.", false)]
+    [InlineData(503, """{"error":"شلوغ"}""", (int)ApiErrorKind.Busy, "شلوغ", true)]
+    [InlineData(500, """{"error":"stack trace"}""", (int)ApiErrorKind.Server, "خطای سرور. کمی بعد دوباره امتحان کن.", true)]
+    [InlineData(400, """{"error":"کد درست نیست"}""", (int)ApiErrorKind.Server, "کد درست نیست", true)]
+    [InlineData(403, """{"error":42}""", (int)ApiErrorKind.Server, "درخواست انجام نشد.", true)]
+    [InlineData(200, "null", (int)ApiErrorKind.Server, "پاسخ سرور قابل خواندن نبود.", true)]
+    public async Task Status_maps_to_error_kind_and_retry(int status, string body, int kind, string message, bool canRetry)
     {
         var result = await Answer(status, body).GetMeAsync();
 
         Assert.False(result.Ok);
-        Assert.Equal(kind, result.Error!.Kind);
+        Assert.Equal((ApiErrorKind)kind, result.Error!.Kind);
         Assert.Equal(message, result.Error.Message);
         Assert.Equal(canRetry, result.Error.CanRetry);
     }

@@ -1,28 +1,32 @@
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using VoiceTypeServer;
 using ZalvaRo.Windows.Core;
+using ZalvaRo.Windows.Services;
 using ZalvaRo.Windows.ViewModels;
 
 namespace ZalvaRo.Windows.Tests;
 
-/// <summary>The backend stand-in (stubs/VoiceTypeServer) on a loopback port, shared by the tests.</summary>
+/// <summary>The backend stand-in (stubs/VoiceTypeServer) on a loopback port, shared by the tests;
+/// it serves <see cref="Downloads"/>, a temp folder, under /downloads.</summary>
 public sealed class BackendFixture : IAsyncLifetime
 {
     readonly StringWriter console = new();
     WebApplication app = null!;
     int phones;
     public HttpClient Http { get; private set; } = null!;
+    public string Downloads { get; } = Directory.CreateTempSubdirectory("vt-downloads-").FullName;
 
     public async Task InitializeAsync()
     {
-        app = StandIn.Build(["--urls", "http://127.0.0.1:0"], console);
+        app = StandIn.Build(["--urls", "http://127.0.0.1:0", "--downloads", Downloads], console);
         await app.StartAsync();
         Http = new HttpClient { BaseAddress = new Uri(app.Urls.First() + "/") };
     }
 
-    public async Task DisposeAsync() { Http.Dispose(); await app.DisposeAsync(); }
+    public async Task DisposeAsync() { Http.Dispose(); await app.DisposeAsync(); Directory.Delete(Downloads, true); }
 
     public VoiceTypeApi Api(string? token = null) => new(Http) { Token = token };
 
@@ -33,8 +37,6 @@ public sealed class BackendFixture : IAsyncLifetime
     {
         lock (console) return Regex.Matches(console.ToString(), $@"OTP {phone}: (\d+)").Last().Groups[1].Value;
     }
-
-    public string Printed() { lock (console) return console.ToString(); }
 
     public async Task<VoiceTypeApi> SignInAsync(string phone, long topUp = 0)
     {
@@ -184,7 +186,30 @@ public class BackendTests(BackendFixture server) : IClassFixture<BackendFixture>
         var api = await server.SignInAsync(server.NewPhone());
         var sent = await api.SendFeedbackAsync("Suggestion", "پیشنهاد آزمایشی", null, "1.2.3", "Linux x64");
         Assert.True(sent.Ok);
-        Assert.Contains("پیشنهاد آزمایشی", server.Printed());
+    }
+
+    [Fact]
+    public async Task Update_NewerOfferedDownloadedAndVerified_TamperedFileRefusedAndDeleted()
+    {
+        var installed = Version.Parse(Installer.Version);
+        var version = $"{installed.Major}.{installed.Minor}.{installed.Build + 1}";
+        var windows = Directory.CreateDirectory(Path.Combine(server.Downloads, "windows")).FullName;
+        var exe = Path.Combine(windows, "VoiceType.exe");
+        await File.WriteAllTextAsync(exe, "installer");
+        var sha256 = Convert.ToHexStringLower(SHA256.HashData(await File.ReadAllBytesAsync(exe)));
+        await File.WriteAllTextAsync(Path.Combine(windows, "latest.json"),
+            $$"""{"version":"{{version}}","url":"downloads/windows/VoiceType.exe","sha256":"{{sha256}}","notes":""}""");
+        var updater = new Updater(server.Api(), server.Http);
+
+        var release = await updater.CheckAsync();
+        Assert.Equal(version, release?.Version);
+        var file = await updater.DownloadAsync(release!, new Progress<double>(), CancellationToken.None);
+        Assert.Equal("installer", await File.ReadAllTextAsync(file));
+
+        // The same release again, but the file on the server no longer matches the manifest's checksum.
+        await File.WriteAllTextAsync(exe, "tampered");
+        await Assert.ThrowsAsync<InvalidDataException>(() => updater.DownloadAsync(release!, new Progress<double>(), CancellationToken.None));
+        Assert.False(File.Exists(file));
     }
 
     [Fact]

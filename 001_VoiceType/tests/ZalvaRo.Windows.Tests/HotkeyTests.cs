@@ -5,18 +5,18 @@ namespace ZalvaRo.Windows.Tests;
 public class HotkeyTests
 {
     [Theory]
-    [InlineData(HotkeyModifiers.Control | HotkeyModifiers.Shift, 0x20, true)] // Ctrl+Shift+Space
-    [InlineData(HotkeyModifiers.None, 0x70, true)]                          // F1 alone
-    [InlineData(HotkeyModifiers.None, 0x13, true)]                          // Pause alone
-    [InlineData(HotkeyModifiers.Alt, 0x51, true)]                           // Alt+Q
-    [InlineData(HotkeyModifiers.None, 0x41, false)]                         // A alone
-    [InlineData(HotkeyModifiers.Shift, 0x41, false)]                        // Shift+A types a capital
-    [InlineData(HotkeyModifiers.Control, 0x43, false)]                      // Ctrl+C
-    [InlineData(HotkeyModifiers.Alt, 0x73, false)]                          // Alt+F4
-    [InlineData(HotkeyModifiers.Control, 0x0D, false)]                      // Ctrl+Enter
-    [InlineData(HotkeyModifiers.Control, 0xA5, false)]                      // unnamed key
-    public void Validate_refuses_bad_hotkeys(HotkeyModifiers modifiers, int vk, bool ok) =>
-        Assert.Equal(ok, new HotkeyGesture(modifiers, vk).Validate() is null);
+    [InlineData((int)(HotkeyModifiers.Control | HotkeyModifiers.Shift), 0x20, true)] // Ctrl+Shift+Space
+    [InlineData((int)HotkeyModifiers.None, 0x70, true)]                            // F1 alone
+    [InlineData((int)HotkeyModifiers.None, 0x13, true)]                            // Pause alone
+    [InlineData((int)HotkeyModifiers.Alt, 0x51, true)]                             // Alt+Q
+    [InlineData((int)HotkeyModifiers.None, 0x41, false)]                           // A alone
+    [InlineData((int)HotkeyModifiers.Shift, 0x41, false)]                          // Shift+A types a capital
+    [InlineData((int)HotkeyModifiers.Control, 0x43, false)]                        // Ctrl+C
+    [InlineData((int)HotkeyModifiers.Alt, 0x73, false)]                            // Alt+F4
+    [InlineData((int)HotkeyModifiers.Control, 0x0D, false)]                        // Ctrl+Enter
+    [InlineData((int)HotkeyModifiers.Control, 0xA5, false)]                        // unnamed key
+    public void Validate_refuses_bad_hotkeys(int modifiers, int vk, bool ok) =>
+        Assert.Equal(ok, new HotkeyGesture((HotkeyModifiers)modifiers, vk).Validate() is null);
 
     [Fact]
     public void Gesture_text_parses_back()

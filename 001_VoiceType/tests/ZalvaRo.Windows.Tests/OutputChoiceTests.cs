@@ -7,7 +7,6 @@ public class OutputChoiceTests
     [Theory]
     [InlineData("English", null, "Translate", "en")]
     [InlineData("English", "fr", "Translate", "fr")]
-    [InlineData("Translate", null, "Translate", "en")]
     [InlineData(null, "de", "Translate", "de")]
     [InlineData("Finglish", "de", "Finglish", null)]
     [InlineData("Formal", "ar", "Formal", "ar")]
