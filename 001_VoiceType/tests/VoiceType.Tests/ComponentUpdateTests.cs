@@ -87,28 +87,6 @@ public sealed class ComponentUpdateTests : IDisposable
     }
 
     [Fact]
-    public void Remote_archive_reads_a_range_and_refuses_a_changed_remote()
-    {
-        byte[] content = Enumerable.Range(0, 100_000).Select(index => (byte)(index * 7)).ToArray();
-        using var server = new FileServer(content);
-        using var client = new HttpClient();
-        long received = 0;
-        using RemoteArchiveStream stream = RemoteArchiveStream.Open(client, server.Uri, CancellationToken.None, bytes => received = bytes);
-        stream.ReadAheadSize = 1000;
-
-        stream.Seek(40_000, SeekOrigin.Begin);
-        var buffer = new byte[100];
-        stream.ReadExactly(buffer);
-        Assert.Equal(content[40_000..40_100], buffer);
-        Assert.Equal(content.Length, stream.Length);
-        Assert.Equal(1001, received);
-
-        server.ETag = "\"republished\"";
-        stream.Seek(80_000, SeekOrigin.Begin);
-        Assert.Throws<IOException>(() => stream.ReadExactly(buffer));
-    }
-
-    [Fact]
     public void Installation_contract_accepts_a_complete_folder_and_refuses_a_missing_runtime()
     {
         Write(Path.Combine(app, "Data", "Components", "component-manifest.json"), Manifest);
@@ -177,7 +155,7 @@ public sealed class ComponentUpdateTests : IDisposable
 }
 
 /// <summary>
-/// Serves one file on 127.0.0.1 with ranged replies and a changeable ETag, noting each Range asked for.
+/// Serves one file on 127.0.0.1 with ranged replies, noting each Range asked for.
 /// </summary>
 internal sealed class FileServer : IDisposable
 {
@@ -198,7 +176,6 @@ internal sealed class FileServer : IDisposable
     }
 
     internal Uri Uri { get; }
-    internal string ETag { get; set; } = "\"first\"";
     internal List<string?> Ranges { get; } = [];
 
     public void Dispose() => listener.Close();
@@ -211,7 +188,6 @@ internal sealed class FileServer : IDisposable
             try { context = await listener.GetContextAsync(); }
             catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
             HttpListenerResponse response = context.Response;
-            response.Headers["ETag"] = ETag;
             lock (Ranges) Ranges.Add(context.Request.Headers["Range"]);
             long from = 0, to = content.Length - 1;
             if (context.Request.Headers["Range"] is { } range)

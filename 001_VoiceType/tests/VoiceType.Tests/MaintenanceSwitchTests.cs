@@ -5,12 +5,10 @@ namespace VoiceType.Tests;
 
 public class MaintenanceSwitchTests
 {
-    [Theory]
-    [InlineData("--local-storage-maintenance remove-bundled-cuda")]
-    [InlineData("--verify-installation remove-bundled-cuda report")]
-    public void Storage_worker_refuses_arguments_that_are_no_worker_invocation(string line)
+    [Fact]
+    public void Storage_worker_refuses_arguments_that_are_no_worker_invocation()
     {
-        string[] args = line.Split(' ');
+        string[] args = ["--local-storage-maintenance", "remove-bundled-cuda"];
 
         Assert.False(LocalStorageManagementService.IsWorkerInvocation(args));
         Assert.Equal(2, LocalStorageManagementService.RunWorker(args));

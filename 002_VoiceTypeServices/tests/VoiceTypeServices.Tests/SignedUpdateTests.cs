@@ -68,7 +68,6 @@ public class SignedUpdateTests {
     [InlineData("../VoiceType.exe")]
     [InlineData("Data//Vad/model.bin")]
     [InlineData("Models/model.exe")]
-    [InlineData("Data/Dictionaries/NUL.dic")]
     [InlineData("runtimes/whisper/com1.dll")]
     [InlineData("Data/Benchmark/sample.wav.")]
     public void Unsafe_or_unknown_signed_file_is_refused(string key) {

@@ -1,6 +1,6 @@
 namespace VoiceType.Tests;
 
-public class BuildSmokeTests {
+public class DataFileCrcTests {
     [Fact]
     public void Crc_of_known_bytes() {
         using MemoryStream source = new("123456789"u8.ToArray());
