@@ -139,6 +139,27 @@ public sealed class InterfaceTextTests
         }
     }
 
+    [Fact]
+    public void Status_history_storage_and_proofreading_texts_are_english_in_the_english_interface()
+    {
+        try
+        {
+            LocalizationService.Initialize("en");
+            Assert.Equal("Translation added", LocalizationService.Translate("Перевод добавлен"));
+            Assert.Equal("Not inserted", new DictationHistoryEntry().StatusText);
+            Assert.StartsWith("VoiceType is using the bundled CUDA runtime", LocalizationService.Translate(
+                "Сейчас VoiceType использует встроенный CUDA runtime, и его DLL загружены в память. " +
+                "Временно выберите процессор или Vulkan, сохраните настройки, перезапустите VoiceType и повторите перенос."));
+            Assert.Equal(
+                ["Extra space before a punctuation mark", "Several spaces between words — 2"],
+                PunctuationChecker.FindIssues("Привет , мир  и  всё.").Select(LocalizationService.Translate));
+        }
+        finally
+        {
+            LocalizationService.Initialize("ru");
+        }
+    }
+
     /// <summary>
     /// Reads the program's sources for the keys it asks LocalizationService.Get for: literal keys,
     /// both arms of a conditional key, SetLabel's keys and the MicrophoneProblem{Kind} keys.
