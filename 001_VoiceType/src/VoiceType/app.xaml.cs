@@ -92,9 +92,9 @@ public partial class App : Application
             return;
         }
 
-        // Class handlers apply to every Window in the process, including dialogs shown
-        // before the main window, such as the interrupted-update offer below. Passing true makes
-        // them fire even when the event is already handled.
+        // Class handlers apply to every Window in the process, including dialogs shown before the
+        // main window, such as the interrupted-update offer below. Passing true makes them fire
+        // even when the event is already handled.
         EventManager.RegisterClassHandler(
             typeof(Window), Keyboard.PreviewKeyDownEvent, new KeyEventHandler(Window_PreviewKeyDown), true);
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(Window_Loaded), true);
