@@ -1126,7 +1126,7 @@ public partial class MainWindow
                 if (lastFailure is WhisperGpuException &&
                     candidate.Backend == configuredBackend &&
                     candidate.DeviceIndex == configuredDeviceIndex &&
-                    _modelManager.Descriptor.Engine == SpeechRecognitionEngine.Whisper)
+                    SpeechModelCatalog.Get(candidate.Model).Engine == SpeechRecognitionEngine.Whisper)
                 {
                     SetStatus("GPU-модель пропущена — использую CPU", "Распознавание",
                         BusyStatusBrush, "Распознавание: CPU");
@@ -1506,7 +1506,7 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(_lastDictationText))
             return;
 
-        TranscriptTextBox.Text = _lastDictationText;
+        AppendTranscript(_lastDictationText);
         ShowEditor();
     }
 

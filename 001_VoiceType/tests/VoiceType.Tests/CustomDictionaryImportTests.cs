@@ -1,3 +1,4 @@
+using VoiceType.Models;
 using VoiceType.Services;
 
 namespace VoiceType.Tests;
@@ -26,6 +27,13 @@ public class CustomDictionaryImportTests
     {
         Assert.Equal(1, Import(WriteSource("Alpha = x\nBeta = x\n")));
         Assert.Empty(Directory.GetFiles(AppPaths.UserDictionariesDirectory));
+    }
+
+    [Fact]
+    public void Saving_a_spelling_that_starts_with_the_comment_mark_is_refused_instead_of_lost()
+    {
+        Assert.Throws<InvalidDataException>(() => new CustomDictionaryService()
+            .SaveEntries([new CustomDictionaryEntry("#VoiceType", ["хэштег войс тайп"])]));
     }
 
     // The exit code --import-custom-dictionary maps from the same call, with the same filter.

@@ -1,3 +1,4 @@
+using VoiceType.Models;
 using VoiceType.Services;
 
 namespace VoiceType.Tests;
@@ -23,7 +24,26 @@ public sealed class ProofreadingTests : IDisposable
 
         Assert.True(checker.IsReadyFor("en"));
         Assert.Equal(["wrold"], checker.FindMisspelledWords("Hello wrold, Kubernetes please", "en"));
+        // The default "auto" checks Latin words against the English dictionary too.
+        Assert.Equal(["wrold"], checker.FindMisspelledWords("Hello wrold, Kubernetes please"));
         Assert.Contains("world", checker.Suggest("wrold"));
+    }
+
+    [Fact]
+    public void Unreadable_shared_attribution_is_logged_and_the_word_lists_still_report_a_status()
+    {
+        // A bundled list waits to be installed, so the install merges the attribution files.
+        string bundled = Path.Combine(AppPaths.BundledDictionariesDirectory, "Wiktionary");
+        Directory.CreateDirectory(bundled);
+        File.WriteAllText(Path.Combine(bundled, "Wiktionary-Sources.txt"), "кринж: статья Викисловаря\n");
+        File.WriteAllText(Path.Combine(bundled, "RussianSlang.txt"), "кринж\n");
+        File.WriteAllBytes(Path.Combine(_directory, "Wiktionary-Sources.txt"), [0x41, 0xC3, 0x28, 0x0A]);
+        try
+        {
+            var lists = new SupplementalDictionaryService(() => new AppSettings(), _directory);
+            Assert.Equal(SupplementalDictionaryError.Missing, lists.GetStatus(SupplementalDictionaryKind.Slang).Error);
+        }
+        finally { Directory.Delete(bundled, true); }
     }
 
     [Fact]

@@ -151,6 +151,9 @@ public class BackendTests(BackendFixture server) : IClassFixture<BackendFixture>
 
         Assert.Null(await history.ConvertAsync("Summary"));
         Assert.Contains(item.Versions, v => v.Kind == VersionKind.Output && v.Mode == "Summary");
+        // A server that leaves out an editorial output's language still replaces that version.
+        item.ApplyOutput(new TranscriptionOutputInfo("Summary", null!, "خلاصه", "دوباره", 0, true));
+        Assert.Single(item.Versions, v => v.Mode == "Summary");
         Assert.True(wallet!.Available < me.Wallet.Available);
 
         history.AskDelete(item);
@@ -163,6 +166,33 @@ public class BackendTests(BackendFixture server) : IClassFixture<BackendFixture>
         Assert.Null(await history.ConfirmAsync());
         await history.LoadAsync();
         Assert.Equal(0, history.Total);
+    }
+
+    [Fact]
+    public async Task History_NextPageArrivingAfterANewSearch_IsDropped()
+    {
+        var signedIn = await server.SignInAsync(server.NewPhone(), topUp: 1_000_000);
+        foreach (var seconds in Enumerable.Repeat(1, 31).Append(2)) Assert.True((await signedIn.DictateAsync(Wav(seconds), "Standard", "")).Ok);
+        var nextPage = new TaskCompletionSource();
+        var api = new VoiceTypeApi(new HttpClient(new HoldSecondPage(nextPage.Task)) { BaseAddress = server.Http.BaseAddress }) { Token = signedIn.Token };
+        var history = new HistoryViewModel(() => api);
+        await history.OpenAsync();
+
+        var more = history.LoadMoreAsync();
+        history.SearchText = "2.0";
+        await history.ApplySearchAsync();
+        nextPage.SetResult();
+        await more;
+        Assert.Equal(2, Assert.Single(history.Items).Item.DurationSeconds, 3);
+    }
+
+    sealed class HoldSecondPage(Task release) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.Query.Contains("page=2&")) await release;
+            return await base.SendAsync(request, ct);
+        }
     }
 
     [Fact]

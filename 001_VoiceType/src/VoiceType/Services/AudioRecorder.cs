@@ -36,6 +36,7 @@ public sealed class AudioRecorder : IDisposable
             // The millisecond timestamp keeps two recordings started within the same second from
             // sharing a file name.
             RecordingPath = Path.Combine(location, $"recording-{DateTime.Now:yyyyMMdd-HHmmss-fff}.wav");
+            RecordedSamples = 0;
 
             var waveIn = new WaveIn
             {

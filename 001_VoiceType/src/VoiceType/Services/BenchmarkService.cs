@@ -212,15 +212,13 @@ public sealed partial class BenchmarkService
         if (LocalizationService.IsEnglish)
         {
             builder.AppendLine("VoiceType — local recognition benchmark");
-            // The duration comes from the first row rather than AudioDurationSeconds. An empty
-            // list prints an empty value here.
-            builder.AppendLine($"Reference recording: {rows.FirstOrDefault()?.AudioDurationSeconds:0.00} s");
+            builder.AppendLine($"Reference recording: {AudioDurationSeconds:0.00} s");
             builder.AppendLine($"Method: {_environmentInfo.WarmupIterations} warm-up + {_environmentInfo.MeasuredIterations} measurements; median is the primary result");
         }
         else
         {
             builder.AppendLine("VoiceType — локальный бенчмарк распознавания");
-            builder.AppendLine($"Контрольная запись: {rows.FirstOrDefault()?.AudioDurationSeconds:0.00} с");
+            builder.AppendLine($"Контрольная запись: {AudioDurationSeconds:0.00} с");
             builder.AppendLine($"Методика: {_environmentInfo.WarmupIterations} прогрев + {_environmentInfo.MeasuredIterations} замеров; основной результат — медиана");
         }
         builder.AppendLine($"VoiceType: {_environmentInfo.ApplicationVersion}; "

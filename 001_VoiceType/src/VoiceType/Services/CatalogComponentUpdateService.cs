@@ -242,13 +242,15 @@ internal sealed class CatalogComponentUpdateService
                     artifactPath, reporter, token, client);
                 if (!rawMember)
                 {
-                    using ZipArchive zip = ZipFile.OpenRead(artifactPath);
-                    foreach ((string key, string? member) in members)
+                    using (ZipArchive zip = ZipFile.OpenRead(artifactPath))
                     {
-                        // Members left for this branch are zip entries and have non-null names; a
-                        // raw member only occurs when it is the single selected member of its
-                        // source.
-                        await ExtractAsync(zip, member!, files[key], Payload(stage, indexes[key]), token);
+                        foreach ((string key, string? member) in members)
+                        {
+                            // Members left for this branch are zip entries and have non-null names; a
+                            // raw member only occurs when it is the single selected member of its
+                            // source.
+                            await ExtractAsync(zip, member!, files[key], Payload(stage, indexes[key]), token);
+                        }
                     }
                     // Every zip source reuses the name source.zip, so it must be deleted before
                     // the next source downloads to that path.

@@ -161,7 +161,7 @@ public static class CudaRuntimeSelector
             // to the same DLL on each side.
             var installedVersion = installed.ComponentVersions[i];
             var bundledVersion = bundled.ComponentVersions[i];
-            if (installedVersion < bundledVersion) return false;
+            if (!AtLeast(installedVersion, bundledVersion)) return false;
         }
         return true;
     }

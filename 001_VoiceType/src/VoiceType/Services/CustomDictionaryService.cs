@@ -304,6 +304,9 @@ public sealed class CustomDictionaryService
                 continue;
             }
             ValidateTerm(preferredText, "Точное написание");
+            // A saved line that starts with # is read back as a comment, so the entry would be lost.
+            if (preferredText.StartsWith('#'))
+                throw new InvalidDataException($"Точное написание «{preferredText}» начинается с символа комментария #.");
             foreach (var value in variants) ValidateTerm(value, "Вариант распознавания");
             if (!seen.Add(preferredText))
                 throw new InvalidDataException($"Запись «{preferredText}» указана несколько раз.");

@@ -132,8 +132,8 @@ internal static class DataUpdateWorker
                 throw new IOException("Target is not VoiceType.");
             }
             UpdateBaselinePolicy.RequireInstalledBaseline(job.InstallRoot);
-            // From here on a failure writes a result file and restarts the app; earlier failures
-            // only return 1.
+            // From here on, once the semaphore is held, a failure writes a result file and
+            // restarts the app; earlier failures only return 1.
             validated = true;
             // The machine-wide semaphore allows one data update at a time across all sessions.
             gate = new Semaphore(1, 1, @"Global\VoiceType.DataUpdate");
@@ -286,8 +286,9 @@ internal static class DataUpdateWorker
         }
         catch (Exception exception)
         {
-            // Invalid or unverified jobs leave no result file and cause no restart.
-            if (validated && job is not null)
+            // Invalid or unverified jobs, and a worker that found another update running, leave no
+            // result file and cause no restart.
+            if (validated && entered && job is not null)
             {
                 var message = DataPackageUpdateService.Text("Обновить VoiceType Data не удалось. Проверьте доступность папок и повторите попытку. Предыдущие файлы сохранены.", "Could not update VoiceType Data. Check folder access and try again. Previous files were retained.");
                 File.WriteAllText(

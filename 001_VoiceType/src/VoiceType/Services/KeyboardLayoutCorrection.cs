@@ -380,6 +380,8 @@ internal static partial class KeyboardLayoutCorrection
             if (unknownIndex >= 0)
             {
                 words.RemoveRange(unknownIndex, words.Count - unknownIndex);
+                // The cut may drop the only strong word, and what is left then has no evidence.
+                if (!words.Exists(candidate => candidate.Evidence == Evidence.Strong)) return null;
             }
         }
 

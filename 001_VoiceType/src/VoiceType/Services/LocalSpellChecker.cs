@@ -62,7 +62,8 @@ public sealed partial class LocalSpellChecker
 
     public IReadOnlyList<SpellingErrorRange> FindMisspelledRanges(string text, string languageCode = "auto")
     {
-        // Any language code other than ru or en yields no errors.
+        // "auto" checks Cyrillic words against the Russian dictionary and Latin words against the
+        // English one; any other language code yields no errors.
         if (string.IsNullOrWhiteSpace(text)) return [];
         var errors = new List<SpellingErrorRange>();
         var supplemental = _supplementalDictionaries?.GetSnapshot();
@@ -72,6 +73,10 @@ public sealed partial class LocalSpellChecker
                 AddMisspelledRanges(text, RussianWordRegex(), _russianDictionary, errors, supplemental);
                 break;
             case "en":
+                AddMisspelledRanges(text, EnglishWordRegex(), _englishDictionary, errors, supplemental);
+                break;
+            case "auto":
+                AddMisspelledRanges(text, RussianWordRegex(), _russianDictionary, errors, supplemental);
                 AddMisspelledRanges(text, EnglishWordRegex(), _englishDictionary, errors, supplemental);
                 break;
         }

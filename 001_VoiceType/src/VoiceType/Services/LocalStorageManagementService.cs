@@ -232,6 +232,7 @@ public sealed class LocalStorageManagementService
             // non-recursive delete so the delete never follows it.
             Directory.Delete(resolvedTarget, true);
             Directory.Delete(target, false);
+            RelocatedStorageResolver.Unregister(AppPaths.CommonDataDirectory, "cuda-runtime");
         }
         else if (location.UsesFallbackLocation)
         {

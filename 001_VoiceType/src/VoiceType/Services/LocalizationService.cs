@@ -146,6 +146,10 @@ public static class LocalizationService
             case HeaderedContentControl header when header.Header is string headerText:
                 header.Header = Translate(headerText);
                 break;
+            // Menu items are headered items controls, not content controls.
+            case HeaderedItemsControl items when items.Header is string itemsHeader:
+                items.Header = Translate(itemsHeader);
+                break;
             case ContentControl { Content: string content } control:
                 control.Content = Translate(content);
                 break;

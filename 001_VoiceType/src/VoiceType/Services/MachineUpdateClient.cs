@@ -156,8 +156,9 @@ internal static class MachineUpdateClient
             return;
         }
         // One six-minute budget covers both waiting for a final status and waiting for the service
-        // to stop. Running out surfaces as TimeoutException.
-        using var completionTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(6));
+        // to stop. Running out surfaces as TimeoutException; the caller's cancellation stays one.
+        using var completionTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        completionTimeout.CancelAfter(TimeSpan.FromMinutes(6));
         try
         {
             while (true)
@@ -182,7 +183,7 @@ internal static class MachineUpdateClient
                 await Task.Delay(250, completionTimeout.Token);
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
             throw new System.TimeoutException(LocalizationService.Get("NetworkIdleTimeout"));
         }

@@ -104,7 +104,11 @@ public sealed class RecognitionSessionManager : IAsyncDisposable
             }
 
             if (_session is not null)
+            {
                 await _session.DisposeAsync().ConfigureAwait(false);
+                // Cleared so a failed or cancelled preparation leaves no disposed worker to match.
+                _session = null;
+            }
             _session = await _client.PrepareReusableAsync(
                 configuration.Engine,
                 configuration.ModelPath,

@@ -106,8 +106,10 @@ public static class RelocatedStorageResolver
         if (!records.Remove(componentId)) return;
 
         Directory.CreateDirectory(commonDataDirectory);
-        // Unlike Register, this writes the registry in place.
-        File.WriteAllText(registryPath, JsonSerializer.Serialize(records, JsonOptions));
+        // Like Register, the registry is replaced by a move, so no reader sees a half-written file.
+        var temporaryPath = registryPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        File.WriteAllText(temporaryPath, JsonSerializer.Serialize(records, JsonOptions));
+        File.Move(temporaryPath, registryPath, overwrite: true);
     }
 
     private static StorageDirectoryResolution Resolve(

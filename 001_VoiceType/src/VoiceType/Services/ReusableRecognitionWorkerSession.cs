@@ -145,8 +145,9 @@ public sealed class ReusableRecognitionWorkerSession : IAsyncDisposable
             var connection = _pipe.WaitForConnectionAsync(timeout.Token);
             var exited = _process.WaitForExitAsync(timeout.Token);
             // If the worker dies before connecting, WaitForConnection would otherwise keep waiting
-            // until the timeout.
-            if (await Task.WhenAny(connection, exited) == exited)
+            // until the timeout. A cancelled exit wait is a timeout or disposal, which the
+            // connection wait then reports.
+            if (await Task.WhenAny(connection, exited) == exited && exited.IsCompletedSuccessfully)
                 throw new InvalidOperationException("GPU-процесс завершился до подключения.");
             await connection;
             // Each protocol message must reach the worker at once, or both sides would block

@@ -258,7 +258,7 @@ public sealed partial class SupplementalDictionaryService
         {
             // The first status request installs bundled files once per instance. Install errors
             // are logged and loading continues with whatever is on disk.
-            if (!_installationAttempted) { _installationAttempted = true; try { InstallBundledFiles(_directory); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { AppLogger.WriteRecognitionError(ex); } }
+            if (!_installationAttempted) { _installationAttempted = true; try { InstallBundledFiles(_directory); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DecoderFallbackException) { AppLogger.WriteRecognitionError(ex); } }
         var path = GetFilePath(kind);
         _cache.TryGetValue(kind, out var previous);
         var identity = "unreadable";

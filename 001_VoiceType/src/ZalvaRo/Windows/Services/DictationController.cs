@@ -347,11 +347,13 @@ public sealed class DictationController
             return;
         }
 
-        // Any outcome other than Pasted is reported as copied and shown for 4 s instead of 1.8
-        // s.
+        // A copy without a paste is shown for 4 s instead of 1.8 s; a failed copy points to the
+        // history, which keeps the text.
         var couldPaste = await TextInserter.InsertAsync(text, target, _host.Settings.AutoPaste);
         if (couldPaste == InsertOutcome.Pasted)
             Overlay.ShowDone("نوشته شد", note ?? Fa.Preview(text), TimeSpan.FromSeconds(1.8));
+        else if (couldPaste == InsertOutcome.NotCopied)
+            Overlay.ShowMessage(OverlayTone.Warning, "کپی نشد؛ متن در تاریخچه هست", note ?? Fa.Preview(text));
         else
             Overlay.ShowDone("کپی شد؛ Ctrl+V بزن", note ?? Fa.Preview(text), TimeSpan.FromSeconds(4));
     }

@@ -81,7 +81,10 @@ public sealed class HotkeyService : IDisposable
         if (_current is null) return;
         Native.UnregisterHotKey(_source.Handle, MainId);
         _current = null;
+        // A hold in progress ends here, since the stopped poll would never report its release.
+        var held = _releaseTimer.IsEnabled;
         _releaseTimer.Stop();
+        if (held) Released?.Invoke();
     }
 
     /// <summary>Escape aborts a recording, but only while one is happening.</summary>

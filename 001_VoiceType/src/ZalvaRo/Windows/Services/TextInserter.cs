@@ -19,16 +19,15 @@ public static class TextInserter
     public static async Task<InsertOutcome> InsertAsync(string text, nint target, bool autoPaste)
     {
         // Anything short of a verified, non-elevated, still-open target falls back to a plain
-        // copy, so the transcript always ends up on the clipboard for a manual paste.
+        // copy, so the transcript ends up on the clipboard for a manual paste.
         if (!autoPaste || target == nint.Zero || !Native.Native.IsWindow(target) || TargetIsElevated(target))
         {
-            await SetClipboardTextAsync(text);
-            return InsertOutcome.CopiedOnly;
+            return await SetClipboardTextAsync(text) ? InsertOutcome.CopiedOnly : InsertOutcome.NotCopied;
         }
 
         // Backup comes before our write; once SetText runs, the user's original content is gone.
         var backup = BackupClipboard();
-        if (!await SetClipboardTextAsync(text)) return InsertOutcome.CopiedOnly;
+        if (!await SetClipboardTextAsync(text)) return InsertOutcome.NotCopied;
 
         // We record the sequence number produced by OUR write, not the one
         // observed just before SendInput. The clipboard service clears it to

@@ -78,7 +78,9 @@ public sealed class Updater(VoiceTypeApi api, HttpClient http)
             // the uppercase hex.
             if (!hex.Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                // A file that fails verification is deleted, so it is never returned or run.
+                // A file that fails verification is deleted, so it is never returned or run; the
+                // hashing stream is closed first, since an open file cannot be deleted on Windows.
+                await check.DisposeAsync();
                 File.Delete(file);
                 throw new InvalidDataException("فایل دانلودشده سالم نیست. دوباره امتحان کن.");
             }

@@ -301,8 +301,12 @@ public sealed class HistoryViewModel : Observable
         IsLoadingMore  = true;
 
         // Refused while the first page loads, since that load resets _page and clears Items.
-        var r = await _api().ListTranscriptionsAsync(_page + 1, PageSize, _search);
+        var query = _search;
+        var page  = _page + 1;
+        var r = await _api().ListTranscriptionsAsync(page, PageSize, query);
         IsLoadingMore  = false;
+        // A search or reload that started meanwhile owns the list now, so this page is dropped.
+        if (IsLoading || query != _search || page != _page + 1) return;
         if (!r.Ok) { Fail(r.Error); return; }
 
         // Skip known ones — an item can have been created between (new run, a
@@ -399,6 +403,8 @@ public sealed class HistoryViewModel : Observable
 
         var wasSelected = Selected == item;
         var i           = Items.IndexOf(item);
+        // Already gone from the list (a second confirm, or a reload meanwhile): nothing to count.
+        if (i < 0) return null;
         Items.Remove(item);
         // Clamped at 0 so a count already at zero never goes negative.
         Total = Math.Max(0, Total - 1);
@@ -443,6 +449,8 @@ public sealed class HistoryViewModel : Observable
         _search    = null;
         SearchText = "";
         _stale     = true;
+        Raise(nameof(IsSearching));
+        Raise(nameof(EmptySearchText));
         RaiseCounts();
     }
 

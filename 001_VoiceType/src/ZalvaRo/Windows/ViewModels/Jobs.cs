@@ -441,13 +441,13 @@ public sealed class HistoryItemVm : Observable
     {
         var v = TextVersion.FromOutput(output);
         // Outputs are keyed by Mode and Language together. A repeat conversion replaces the
-        // earlier version in place instead of adding a duplicate.
-        var existing = Versions.FirstOrDefault(x => x.Kind == VersionKind.Output && x.Mode == output.Mode && x.Language == output.Language);
+        // earlier version in place instead of adding a duplicate; a missing language counts as "".
+        var existing = Versions.FirstOrDefault(x => x.Kind == VersionKind.Output && x.Mode == output.Mode && x.Language == v.Language);
         if (existing is not null) Versions[Versions.IndexOf(existing)] = v;
         else Versions.Add(v);
         // The item is copied before Outputs is replaced, so the list on the previous record isn't
         // mutated.
-        Item = Item with { Outputs = (Item.Outputs ?? []).Where(o => o.Mode != output.Mode || o.Language != output.Language).Append(output).ToList() };
+        Item = Item with { Outputs = (Item.Outputs ?? []).Where(o => o.Mode != output.Mode || (o.Language ?? "") != v.Language).Append(output).ToList() };
         Raise(nameof(HasVersions));
         // TotalCharged includes output charges, so a new output changes ChargedText.
         Raise(nameof(ChargedText));

@@ -119,7 +119,8 @@ public partial class MainWindow : Window
 
     private void OnPhoneKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) OnSendCode(sender, e);
+        // Enter does not reach a disabled button, so a request already in flight is checked here.
+        if (e.Key == Key.Enter && SendCodeButton.IsEnabled) OnSendCode(sender, e);
     }
 
     private async void OnSendCode(object sender, RoutedEventArgs e)
