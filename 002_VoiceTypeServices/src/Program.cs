@@ -143,10 +143,10 @@ namespace VoiceType.Services {
             int length = await ReadNumberAsync(pipe, token);
             // The signed envelope must be 1 to 160000 bytes before any allocation sized by the
             // client.
-            if (length is < 1 or > 160000) throw new InvalidDataException("Invalid signed update header.");
+            if (length is < 1 or > SignedUpdateCatalog.MaximumEnvelopeSize) throw new InvalidDataException("Invalid signed update header.");
             byte[] envelope = new byte[length];
             await pipe.ReadExactlyAsync(envelope, token);
-            SignedUpdateCatalog catalog = SignedUpdateCatalog.Verify(envelope, "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAxkG+6k7JmJajzqYCml3nR+tdepU0m3XH+HdObJ07xzcZE1HSfbMBTJ6y5BxrHmqb2mRp/yRatCZGRQecBkBpncgxh9cAKq21McdQod+j+uItxz/StpYsnMddG4Azsf/VmC36p1qdq9IAJtCVf4vaeYCjht0ubkLzfTIY42uWKEVGMBNLD0EKy9DtiQyTblJOTl0ugch7mSJgraDICFBnX2kq/J/QnX+M8U8kA9hgKGYzYAt2bhB633E4w2NKqiEBEX2YPuLLSqUIad8j9g/ZuQtGSYXLXd+UF+kZRmPJ0kbo6ANoP03p5cewGtXtc5oJjNfbuml5W1Sb7OvZt4nglYrZU2ca52uuVm95iU2UtAJ30JEdpgN+NKVTfVcqLCLJlb6Pyh4ZrKubdWeDNxQ5O4zL99kYMYK3iBh1mWx+UgvCwNVMB7EWa4OAShGbHUgPA1D3LRgkMA1xUTf1X07qi0fcxcX2kAfY/ANKdzSYoFBmAORRqakF2byySYRtQollAgMBAAE=");
+            SignedUpdateCatalog catalog = SignedUpdateCatalog.Verify(envelope, SignedUpdateCatalog.PublisherPublicKey);
             catalog.RequireServiceVersion(FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).ProductVersion!);
             string installed = FileVersionInfo.GetVersionInfo(SignedPackagePaths.ResolveProtected("VoiceType.exe")).ProductVersion!;
             Version release = Version.Parse(catalog.Version);
