@@ -249,7 +249,7 @@ namespace VoiceType.Services {
                 if (File.Exists(Path.Combine(stage, "transaction.json"))) {
                     // Taking the lock file exclusively blocks applications while recovery rewrites
                     // their files.
-                    using var stopServices = new FileStream(MachineUpdateLocations.LockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    using var appLock = new FileStream(MachineUpdateLocations.LockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                     transaction.Recover(entries);
                 }
                 if (!transaction.RetryCommittedCleanup(entries, WriteFailure)) continue;
@@ -282,12 +282,12 @@ namespace VoiceType.Services {
             try {
                 string log = Path.Combine(MachineUpdateLocations.UpdateDirectory, "service.log");
                 MachineUpdateLocations.RequireProtectedPath(log);
-                string bounded = $"{DateTimeOffset.Now:O} {exception}{Environment.NewLine}";
+                string entry = $"{DateTimeOffset.Now:O} {exception}{Environment.NewLine}";
                 FileInfo info = new(log);
                 // Once the log exceeds 64 KiB it is replaced by the latest entry, which keeps its
                 // size bounded.
-                if (info.Exists && info.Length > 64 * 1024) File.WriteAllText(log, bounded);
-                else File.AppendAllText(log, bounded);
+                if (info.Exists && info.Length > 64 * 1024) File.WriteAllText(log, entry);
+                else File.AppendAllText(log, entry);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
