@@ -29,10 +29,6 @@ internal class Program {
 }
 
 namespace VoiceType.Services {
-    using System.IO.Pipes;
-    using System.Security.AccessControl;
-    using System.ServiceProcess;
-
     public sealed record DataPackageEntry(
         string Key,
         long Size,

@@ -29,7 +29,8 @@ internal sealed record SignedUpdateCatalog(string Version, IReadOnlyList<SignedU
         {
             if (file?.Key is null || !seen.Add(file.Key) || file.Size is < 1 or > 8_000_000_000 || file.Sha256 is not { Length: 64 } || !file.Sha256.All(Uri.IsHexDigit)) throw new InvalidDataException("Invalid signed component.");
             SignedPackagePaths.Classify(file.Key);
-        } var keys = new HashSet<string>(catalog.Files.Select(file => file.Key), StringComparer.Ordinal);
+        }
+        var keys = new HashSet<string>(catalog.Files.Select(file => file.Key), StringComparer.Ordinal);
         // A partial signed release must not become servicing state, even when MinimumServiceVersion is
         // absent; keep the complete component and host payload as the cryptographic invariant.
         if (!keys.Contains("VoiceType.exe") || !keys.Contains("Data/Components/component-manifest.json")) throw new InvalidDataException("Incomplete signed release.");
