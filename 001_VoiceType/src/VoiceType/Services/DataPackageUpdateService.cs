@@ -70,7 +70,7 @@ internal sealed class DataPackageUpdateService
         return Task.Run(() =>
         {
             Dictionary<string, CachedFile> cache = LoadCache();
-            var downloads = new List<string>();
+            var messages = new List<string>();
             var selected = new List<DataPackageEntry>();
             using RemoteArchiveStream remote = RemoteArchiveStream.Open(_client, _uri, token);
             using var archive = SevenZipArchive.OpenArchive(remote);
@@ -145,19 +145,19 @@ internal sealed class DataPackageUpdateService
 
                 string destination = _signedFiles is null ? _paths.Resolve(key, false) : _paths.ResolveSigned(key);
                 progress?.Report(Text("Проверяем данные: " + Path.GetFileName(key), "Checking data: " + Path.GetFileName(key)));
-                string desiredIdentity = SupplementalDictionaryMigration.Identity(destination);
+                string originalIdentity = DataFileIdentity.Get(destination);
                 cache.TryGetValue(destination, out CachedFile? cachedFile);
                 // The CRC is reused from the cache only when the file identity is unchanged, so a
                 // large model is hashed once per change rather than on every check. A missing file
                 // yields null, which never equals the archive CRC, so it is always selected.
-                uint? existingCrc = desiredIdentity == "missing"
+                uint? existingCrc = originalIdentity == "missing"
                     ? null
-                    : cachedFile?.Identity == desiredIdentity
+                    : cachedFile?.Identity == originalIdentity
                         ? cachedFile.Crc
                         : DataFileCrc.Compute(destination, token);
                 // The identity is taken again after hashing so that a file rewritten while its CRC
                 // was computed is not cached under a stale identity.
-                if (desiredIdentity != SupplementalDictionaryMigration.Identity(destination))
+                if (originalIdentity != DataFileIdentity.Get(destination))
                 {
                     throw new IOException("A component changed during the check.");
                 }
@@ -169,7 +169,7 @@ internal sealed class DataPackageUpdateService
                     // InstalledCrc records the CRC that last matched the package. It is kept
                     // across local edits so a later check can tell an edited file from one never
                     // verified.
-                    cache[destination] = new(desiredIdentity, existingCrc.Value,
+                    cache[destination] = new(originalIdentity, existingCrc.Value,
                         existingCrc == expectedCrc ? expectedCrc : cachedFile?.InstalledCrc);
                 }
                 if (existingCrc == expectedCrc)
@@ -184,7 +184,7 @@ internal sealed class DataPackageUpdateService
                 {
                     // A previous check already proved this exact local file covers this package
                     // version, so the line comparison can be skipped.
-                    if (cachedFile?.Identity == desiredIdentity &&
+                    if (cachedFile?.Identity == originalIdentity &&
                         cachedFile.InstalledCrc == expectedCrc)
                     {
                         continue;
@@ -212,7 +212,7 @@ internal sealed class DataPackageUpdateService
                     {
                         // The current local CRC is recorded as satisfying the package CRC, so the
                         // next check takes the fast path above.
-                        cache[destination] = new(desiredIdentity, existingCrc.Value, expectedCrc);
+                        cache[destination] = new(originalIdentity, existingCrc.Value, expectedCrc);
                         continue;
                     }
                 }
@@ -237,14 +237,14 @@ internal sealed class DataPackageUpdateService
                     !key.EndsWith("Wiktionary-Sources.txt", StringComparison.Ordinal) &&
                     existingCrc is not null && existingCrc != cachedFile?.InstalledCrc)
                 {
-                    downloads.Add(Text(
+                    messages.Add(Text(
                         Path.GetFileName(key) + ": существующий список отличается от исходного или ещё не проверялся. Он сохранён без перезаписи.",
                         Path.GetFileName(key) + ": the existing list was edited or has no verified baseline. It was kept unchanged."));
                     continue;
                 }
 
                 selected.Add(new DataPackageEntry(key, entry.Size, expectedCrc, entry.LastModifiedTime,
-                    destination, desiredIdentity, existingCrc));
+                    destination, originalIdentity, existingCrc));
             }
 
             // With a signed catalog, the archive must contain exactly the signed set of files (the
@@ -265,7 +265,7 @@ internal sealed class DataPackageUpdateService
             }
             if (!DataPackagePaths.WiktionaryNames.All(n => keys.Contains("Data/Dictionaries/Wiktionary/" + n)))
             {
-                downloads.Add(Text("На сервере пока опубликован архив Data без дополнительных словарей Викисловаря.",
+                messages.Add(Text("На сервере пока опубликован архив Data без дополнительных словарей Викисловаря.",
                     "The server still hosts a Data archive without the Wiktionary dictionaries."));
             }
             if (selected.Sum(e => e.Size) > 16_000_000_000L)
@@ -294,7 +294,7 @@ internal sealed class DataPackageUpdateService
                     }
                 }
             }
-            return new DataPackageUpdatePlan(remote.Identity, selected, downloads, false, false, 0L);
+            return new DataPackageUpdatePlan(remote.Identity, selected, messages, false, false, 0L);
         }, token);
     }
 

@@ -42,10 +42,9 @@ internal static class DataUpdateWorker
                 var targetPath = Path.Combine(AppPaths.ApplicationDirectory, "VoiceType.exe");
                 // The payload is named by its index among the entries, e.g. with 4 data entries
                 // the executable becomes 004.payload.
-                var sequence = entries.Count;
                 File.Copy(
                     replacement,
-                    Path.Combine(prepared.Directory, $"{sequence:D3}.payload"));
+                    Path.Combine(prepared.Directory, $"{entries.Count:D3}.payload"));
                 entries.Add(
                     new DataPackageEntry(
                         "VoiceType.exe",
@@ -53,7 +52,7 @@ internal static class DataUpdateWorker
                         DataFileCrc.Compute(replacement, CancellationToken.None),
                         null,
                         targetPath,
-                        SupplementalDictionaryMigration.Identity(targetPath),
+                        DataFileIdentity.Get(targetPath),
                         DataFileCrc.Compute(targetPath, CancellationToken.None)));
             }
             var job = new DataUpdateJob(
