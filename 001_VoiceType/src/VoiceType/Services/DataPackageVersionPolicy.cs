@@ -98,9 +98,9 @@ internal static class DataPackageVersionPolicy
         string section,
         string key)
     {
-        if (!root.TryGetProperty(section, out var manifest)
-            || manifest.ValueKind != JsonValueKind.Object
-            || !manifest.TryGetProperty(key, out var value))
+        if (!root.TryGetProperty(section, out var sectionElement)
+            || sectionElement.ValueKind != JsonValueKind.Object
+            || !sectionElement.TryGetProperty(key, out var value))
         {
             return null;
         }

@@ -27,10 +27,10 @@ internal static class DataUpdateStaging
         {
             throw new IOException("Recovery data must be retained.");
         }
-        var payload = Path.Combine(path, "VoiceType.exe");
-        if (File.Exists(payload))
+        var helper = Path.Combine(path, "VoiceType.exe");
+        if (File.Exists(helper))
         {
-            File.Delete(payload);
+            File.Delete(helper);
         }
         Directory.Delete(path, true);
     }

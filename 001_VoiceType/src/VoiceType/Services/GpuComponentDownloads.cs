@@ -37,11 +37,11 @@ internal static class GpuComponentDownloads
     internal static (bool ToolkitReady, bool FilesReady, IReadOnlyList<GpuDownloadPackage> Packages) CheckCudaLibraries(
         string applicationDirectory, string localDirectory, IEnumerable<string>? toolkitRoots = null)
     {
-        var tool = toolkitRoots is null
+        var toolkitReady = toolkitRoots is null
             ? CudaRuntimeSelector.HasInstalledToolkitAtLeast(applicationDirectory, CudaToolkitVersion)
             : CudaRuntimeSelector.HasInstalledToolkitAtLeast(applicationDirectory, CudaToolkitVersion, toolkitRoots);
-        var files = CudaRuntimeSelector.HasCurrentBundledRuntime(localDirectory, CudaFileVersions);
-        return (tool, files, files ? Array.Empty<GpuDownloadPackage>() : CudaLibraries);
+        var filesReady = CudaRuntimeSelector.HasCurrentBundledRuntime(localDirectory, CudaFileVersions);
+        return (toolkitReady, filesReady, filesReady ? Array.Empty<GpuDownloadPackage>() : CudaLibraries);
     }
 
     /// <summary>
