@@ -130,13 +130,12 @@ public sealed class DictationHistoryService
             string contents = File.ReadAllText(_historyPath, FileEncoding);
             // Entries with an empty Id or blank text are dropped, and a file with more than 300
             // entries is cut to the 300 newest.
-            var entries = (System.Text.Json.JsonSerializer.Deserialize<List<DictationHistoryEntry>>(contents, JsonOptions)
-                           ?? new List<DictationHistoryEntry>())
+            return (System.Text.Json.JsonSerializer.Deserialize<List<DictationHistoryEntry>>(contents, JsonOptions)
+                    ?? new List<DictationHistoryEntry>())
                 .Where(entry => entry.Id != Guid.Empty && !string.IsNullOrWhiteSpace(entry.Text))
                 .OrderByDescending(entry => entry.CreatedAt)
                 .Take(MaximumEntryCount)
                 .ToList();
-            return entries;
         }
         catch
         {

@@ -114,7 +114,7 @@ internal sealed class ExternalDictationService : IDisposable
         var layouts = new nint[Math.Max(0, GetKeyboardLayoutList(0, null))];
         GetKeyboardLayoutList(layouts.Length, layouts);
         // The low word of a layout handle is its language id; its low ten bits are the primary language.
-        var handle = layouts.FirstOrDefault(candidate => ((long)candidate & 0x3FF) == language);
+        var handle = layouts.FirstOrDefault(candidate => (candidate & 0x3FF) == language);
         var window = focus.Control != 0 ? focus.Control : focus.Window;
         if (handle != 0 && window != 0)
             PostMessage(window, InputLanguageChangeRequest, 0, handle);
