@@ -145,7 +145,7 @@ public partial class MainWindow
             await Task.Run(() => ExternalLayoutCorrection.TryCorrect(
                 request.Focus,
                 isCurrent: () => hook.IsCurrent(request),
-                isKnownInvalid: _localSpellChecker.GetLayoutWordCheck()))
+                isKnownWord: _localSpellChecker.GetLayoutWordCheck()))
                 .ConfigureAwait(true);
         }
         finally

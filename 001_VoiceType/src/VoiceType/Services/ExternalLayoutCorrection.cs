@@ -10,20 +10,20 @@ internal static class ExternalLayoutCorrection
     /// <summary>
     /// Tries the Run dialog, then Notepad3, then any field that exposes its text through UI
     /// Automation. Runs on a worker thread; every step stops once isCurrent turns false or the
-    /// focus moves. isKnownInvalid is the name the caller passes the word check under: it answers
-    /// true for a known word, like the isKnownWord checks of KeyboardLayoutCorrection.
+    /// focus moves. isKnownWord answers true for a known word, like the isKnownWord checks of
+    /// KeyboardLayoutCorrection.
     /// </summary>
     internal static bool TryCorrect(
         KeyboardFocus focus,
         Func<bool> isCurrent,
-        Func<string, TypingLayout, bool>? isKnownInvalid)
+        Func<string, TypingLayout, bool>? isKnownWord)
     {
         if (RunDialogLayoutCorrection.TryHandle(focus, isCurrent))
             return true;
         // Notepad3 corrects prose only, which needs the word check.
-        if (isKnownInvalid is not null && Notepad3LayoutCorrection.TryHandle(focus, isCurrent, isKnownInvalid))
+        if (isKnownWord is not null && Notepad3LayoutCorrection.TryHandle(focus, isCurrent, isKnownWord))
             return true;
-        return TryCorrectFocusedText(focus, isCurrent, isKnownInvalid);
+        return TryCorrectFocusedText(focus, isCurrent, isKnownWord);
     }
 
     /// <summary>
