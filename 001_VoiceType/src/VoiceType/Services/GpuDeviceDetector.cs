@@ -25,7 +25,7 @@ public static class GpuDeviceDetector
         return backend == ComputeBackend.NvidiaGpu ? "NVIDIA GPU (CUDA)" : "GPU (Vulkan)";
     }
 
-    /// <summary>記下進程重啟後無需等待尚未載入的 native runtime 即可顯示裝置名稱。</summary>
+    /// <summary>Stores the device name so that after a restart it can be shown without waiting for the native runtime to load.</summary>
     public static void RememberDevice(RecognitionWorkerResult result)
     {
         if (string.IsNullOrWhiteSpace(result.GpuDeviceName)) return;

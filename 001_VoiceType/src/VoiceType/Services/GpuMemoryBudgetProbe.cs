@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace VoiceType.Services;
 
-/// <summary>完整的公開 Windows 介面，不載入任何 NVML/CUDA 廠商 ABI。</summary>
+/// <summary>Read through public Windows interfaces only; no NVML or CUDA vendor library is loaded.</summary>
 internal readonly record struct GpuMemoryBudget(ulong DedicatedBytes, ulong ProcessBudgetBytes, ulong ProcessUsageBytes)
 {
     /// <summary>
@@ -16,7 +16,7 @@ internal readonly record struct GpuMemoryBudget(ulong DedicatedBytes, ulong Proc
 
 internal static class GpuMemoryBudgetProbe
 {
-    // 公開 IID。若沒有 IDXGIAdapter3，就視為特徵不足而降級，不走廠商 DLL。
+    // Public interface ids. Without IDXGIAdapter3 the probe gives up rather than falling back to a vendor DLL.
     private static readonly Guid Factory1Id = new("770aae78-f26f-4dba-a829-253c83d1b387");
     private static readonly Guid Adapter3Id = new("645967a4-1392-4310-a798-8053ce3e93fd");
     private const int AdapterDescriptionBytes = 304;
@@ -60,7 +60,7 @@ internal static class GpuMemoryBudgetProbe
                     // Names are compared after normalization, so spacing, punctuation and case
                     // differences still match.
                     if (ReadDescription(adapter) is not var (description, dedicated) || !NamesMatch(description, deviceName)) continue;
-                    if (matched is not null) return null; // 名稱不唯一即放棄，絕不猜測應用到哪張卡。
+                    if (matched is not null) return null; // A name that is not unique gives up: never guess which card is meant.
                     var iid3 = Adapter3Id;
                     // Without the newer adapter interface no budget is reported at all.
                     if (Marshal.QueryInterface(adapter, in iid3, out var adapter3) < 0) return null;
