@@ -279,8 +279,8 @@ public sealed partial class BenchmarkService
             ProcessArchitecture = RuntimeInformation.ProcessArchitecture.ToString(),
             LogicalProcessorCount = Environment.ProcessorCount,
             RecognitionThreads = Math.Clamp(Environment.ProcessorCount / 2, min: 1, max: 16),
-            WarmupIterations = 1,
-            MeasuredIterations = 5
+            WarmupIterations = BenchmarkWorker.WarmupIterationCount,
+            MeasuredIterations = BenchmarkWorker.MeasuredIterationCount
         };
     }
 

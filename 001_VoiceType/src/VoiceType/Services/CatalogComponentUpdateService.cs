@@ -330,7 +330,7 @@ internal sealed class CatalogComponentUpdateService
             // manifest fails before any file is compared.
             if (root.GetProperty("schemaVersion").GetInt32() != 1
                 || !Version.TryParse(root.GetProperty("cuda").GetProperty("toolkit").GetString(), out Version? cuda)
-                || cuda.Major != 13)
+                || cuda.Major != CudaRuntimeSelector.SupportedCudaMajorVersion)
             {
                 throw new InvalidDataException("Unsupported component manifest.");
             }
@@ -431,7 +431,7 @@ internal sealed class CatalogComponentUpdateService
         string manifest = Path.Combine(paths.ApplicationRoot, "Data", "Components", "VoiceType-Release.json");
         try
         {
-            if (!File.Exists(manifest) || new FileInfo(manifest).Length > 160_000) { return new(StringComparer.Ordinal); }
+            if (!File.Exists(manifest) || new FileInfo(manifest).Length > SignedUpdateCatalog.MaximumEnvelopeSize) { return new(StringComparer.Ordinal); }
             return SignedUpdateCatalog.Verify(File.ReadAllBytes(manifest), "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAxkG+6k7JmJajzqYCml3nR+tdepU0m3XH+HdObJ07xzcZE1HSfbMBTJ6y5BxrHmqb2mRp/yRatCZGRQecBkBpncgxh9cAKq21McdQod+j+uItxz/StpYsnMddG4Azsf/VmC36p1qdq9IAJtCVf4vaeYCjht0ubkLzfTIY42uWKEVGMBNLD0EKy9DtiQyTblJOTl0ugch7mSJgraDICFBnX2kq/J/QnX+M8U8kA9hgKGYzYAt2bhB633E4w2NKqiEBEX2YPuLLSqUIad8j9g/ZuQtGSYXLXd+UF+kZRmPJ0kbo6ANoP03p5cewGtXtc5oJjNfbuml5W1Sb7OvZt4nglYrZU2ca52uuVm95iU2UtAJ30JEdpgN+NKVTfVcqLCLJlb6Pyh4ZrKubdWeDNxQ5O4zL99kYMYK3iBh1mWx+UgvCwNVMB7EWa4OAShGbHUgPA1D3LRgkMA1xUTf1X07qi0fcxcX2kAfY/ANKdzSYoFBmAORRqakF2byySYRtQollAgMBAAE=").Files
                 .ToDictionary(file => file.Key, file => file.Sha256, StringComparer.Ordinal);
         }
