@@ -367,13 +367,13 @@ internal sealed class CatalogComponentUpdateService
     {
         foreach (DataPackageEntry entry in plan.Entries)
         {
-            string key = paths.ResolveSigned(entry.Key);
+            string destination = paths.ResolveSigned(entry.Key);
             // Each entry must still resolve to the same path, have the identity recorded at check
             // time, and keep its relocation state, or the plan is considered stale.
-            if (!key.Equals(entry.Target, StringComparison.OrdinalIgnoreCase)
-                || DataFileIdentity.Get(key) != entry.OriginalIdentity
-                || (plan.RelocatedOnly && !Directory.Exists(Path.GetDirectoryName(key)))
-                || (useMachineService && paths.IsRelocated(entry.Key, key) != plan.RelocatedOnly))
+            if (!destination.Equals(entry.Target, StringComparison.OrdinalIgnoreCase)
+                || DataFileIdentity.Get(destination) != entry.OriginalIdentity
+                || (plan.RelocatedOnly && !Directory.Exists(Path.GetDirectoryName(destination)))
+                || (useMachineService && paths.IsRelocated(entry.Key, destination) != plan.RelocatedOnly))
             {
                 throw new IOException("A component changed after the check.");
             }
