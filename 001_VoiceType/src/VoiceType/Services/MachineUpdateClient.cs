@@ -11,7 +11,7 @@ namespace VoiceType.Services;
 internal static class MachineUpdateClient
 {
     private static readonly Uri CatalogUri = new("https://proj.weldatia.ru/pub/VoiceType/VoiceType-Release.json");
-    private static string CachedCatalogPath => Path.Combine(AppPaths.UpdatesDirectory, "VoiceType-Release.json");
+    private static string CachedCatalogPath => Path.Combine(AppPaths.UpdatesDirectory, SignedUpdateCatalog.FileName);
 
     internal static void RequireLiveModels()
     {
@@ -41,17 +41,17 @@ internal static class MachineUpdateClient
         using HttpResponseMessage response = await http.GetAsync(CatalogUri, HttpCompletionOption.ResponseHeadersRead, token);
         // Non-success HTTP statuses throw HttpRequestException before any body is read.
         response.EnsureSuccessStatusCode();
-        if (response.Content.Headers.ContentLength > 160_000)
+        if (response.Content.Headers.ContentLength > SignedUpdateCatalog.MaximumEnvelopeSize)
             throw new InvalidDataException("The release catalog is too large.");
         await using Stream source = await response.Content.ReadAsStreamAsync(token);
         // ContentLength can be absent, so this buffer is the real bound. At most 160,001 bytes are
         // read, and the signature check runs on exactly what was received.
-        byte[] envelope = new byte[160_001];
+        byte[] envelope = new byte[SignedUpdateCatalog.MaximumEnvelopeSize + 1];
         int length = await source.ReadAtLeastAsync(envelope, envelope.Length, false, token);
         byte[] bytes = envelope[..length];
         SignedUpdateCatalog catalog = SignedUpdateCatalog.Verify(
             bytes,
-            "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAxkG+6k7JmJajzqYCml3nR+tdepU0m3XH+HdObJ07xzcZE1HSfbMBTJ6y5BxrHmqb2mRp/yRatCZGRQecBkBpncgxh9cAKq21McdQod+j+uItxz/StpYsnMddG4Azsf/VmC36p1qdq9IAJtCVf4vaeYCjht0ubkLzfTIY42uWKEVGMBNLD0EKy9DtiQyTblJOTl0ugch7mSJgraDICFBnX2kq/J/QnX+M8U8kA9hgKGYzYAt2bhB633E4w2NKqiEBEX2YPuLLSqUIad8j9g/ZuQtGSYXLXd+UF+kZRmPJ0kbo6ANoP03p5cewGtXtc5oJjNfbuml5W1Sb7OvZt4nglYrZU2ca52uuVm95iU2UtAJ30JEdpgN+NKVTfVcqLCLJlb6Pyh4ZrKubdWeDNxQ5O4zL99kYMYK3iBh1mWx+UgvCwNVMB7EWa4OAShGbHUgPA1D3LRgkMA1xUTf1X07qi0fcxcX2kAfY/ANKdzSYoFBmAORRqakF2byySYRtQollAgMBAAE=");
+            SignedUpdateCatalog.PublisherPublicKey);
         // Only catalogs that carry component sources are cached.
         if (catalog.ComponentSources is not null)
             await CacheCatalogAsync(bytes, token);
