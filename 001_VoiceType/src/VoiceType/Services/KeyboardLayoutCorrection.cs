@@ -130,8 +130,8 @@ internal static partial class KeyboardLayoutCorrection
 
         ReadOnlySpan<char> sentence = text.AsSpan(sentenceStart, sentenceEnd - sentenceStart);
         int softCaret = caret - sentenceStart;
-        int beforeSentenceEnd = 0;
-        int wordStart = sentence.Length;
+        int fragmentStart = 0;
+        int fragmentEnd = sentence.Length;
         foreach (System.Text.RegularExpressions.ValueMatch match in SentenceEndRegex().EnumerateMatches(sentence))
         {
             int afterEnd = match.Index + match.Length;
@@ -143,24 +143,24 @@ internal static partial class KeyboardLayoutCorrection
             // caret, or one ending the text, closes the range at its punctuation.
             if (softCaret >= afterEnd && afterEnd != sentence.Length)
             {
-                beforeSentenceEnd = afterEnd;
+                fragmentStart = afterEnd;
                 continue;
             }
-            wordStart = match.Index + match.Length;
+            fragmentEnd = match.Index + match.Length;
             break;
         }
 
-        while (beforeSentenceEnd < wordStart && char.IsWhiteSpace(sentence[beforeSentenceEnd]))
+        while (fragmentStart < fragmentEnd && char.IsWhiteSpace(sentence[fragmentStart]))
         {
-            beforeSentenceEnd++;
+            fragmentStart++;
         }
-        while (wordStart > beforeSentenceEnd && char.IsWhiteSpace(sentence[wordStart - 1]))
+        while (fragmentEnd > fragmentStart && char.IsWhiteSpace(sentence[fragmentEnd - 1]))
         {
-            wordStart--;
+            fragmentEnd--;
         }
 
         var correction = ConvertSelection(
-            sentence[beforeSentenceEnd..wordStart].ToString(),
+            sentence[fragmentStart..fragmentEnd].ToString(),
             isKnownWord);
         if (correction is not { } value)
         {
@@ -169,7 +169,7 @@ internal static partial class KeyboardLayoutCorrection
 
         // ConvertSelection returns an offset relative to the fragment; shifting it back makes
         // Start index into the full text.
-        return value with { Start = sentenceStart + beforeSentenceEnd };
+        return value with { Start = sentenceStart + fragmentStart };
     }
 
     /// <summary>
@@ -185,8 +185,8 @@ internal static partial class KeyboardLayoutCorrection
         MatchCollection matches = TokenRegex().Matches(text);
         char[] converted = text.ToCharArray();
         var contextOnly = new List<(Match Match, string Value)>();
-        TypingLayout? detectedSource = null;
-        TypingLayout? lastCommittedLayout = null;
+        TypingLayout? targetLayout = null;
+        TypingLayout? previousTokenLayout = null;
         int previousTokenEnd = 0;
         bool committedAnyEdit = false;
 
@@ -197,18 +197,18 @@ internal static partial class KeyboardLayoutCorrection
                 text.AsSpan(previousTokenEnd, match.Index - previousTokenEnd).IndexOfAny('\r', '\n') >= 0;
             // A change of layout or a line break ends the current run, so pending one-letter words
             // cannot be committed by a word from another run.
-            if (tokenLayout != lastCommittedLayout || lineBreakBetweenTokens)
+            if (tokenLayout != previousTokenLayout || lineBreakBetweenTokens)
             {
                 contextOnly.Clear();
                 committedAnyEdit = false;
             }
-            lastCommittedLayout = tokenLayout;
+            previousTokenLayout = tokenLayout;
             previousTokenEnd = match.Index + match.Length;
 
             if (TryCorrectEmailToken(match.Value) is { } emailFix)
             {
                 emailFix.Replacement.CopyTo(0, converted, match.Index + emailFix.Start, emailFix.Length);
-                detectedSource = emailFix.TargetLayout;
+                targetLayout = emailFix.TargetLayout;
                 contextOnly.Clear();
                 committedAnyEdit = false;
                 continue;
@@ -246,10 +246,10 @@ internal static partial class KeyboardLayoutCorrection
             contextOnly.Clear();
             tokenConverted.CopyTo(0, converted, match.Index, match.Length);
             committedAnyEdit = true;
-            detectedSource = Other(source);
+            targetLayout = Other(source);
         }
 
-        if (detectedSource is null)
+        if (targetLayout is null)
         {
             return null;
         }
@@ -267,12 +267,12 @@ internal static partial class KeyboardLayoutCorrection
 
             if (isKnownWord(TrimPunctuation(tokenText), tokenLayout))
             {
-                detectedSource = tokenLayout;
+                targetLayout = tokenLayout;
                 break;
             }
         }
 
-        return new TypingLayoutCorrection(0, text.Length, new string(converted), detectedSource.Value);
+        return new TypingLayoutCorrection(0, text.Length, new string(converted), targetLayout.Value);
     }
 
     internal static TypingLayoutCorrection? FindBeforeCaret(
