@@ -206,7 +206,7 @@ internal sealed class CatalogComponentUpdateService
         SignedComponentSource[] sources = SelectSources(indexes.Keys).ToArray();
         // Only one zip archive is on disk at a time, since each is deleted after extraction, so
         // the free-space check budgets for the largest archive rather than their sum.
-        long extracted = sources.Where(source => source.Members.Values.Any(member => member != null)).Select(source => source.Size).DefaultIfEmpty(0).Max();
+        long largestArchive = sources.Where(source => source.Members.Values.Any(member => member != null)).Select(source => source.Size).DefaultIfEmpty(0).Max();
         string stage = Path.Combine(updatesDirectory, "data-stage-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(stage);
         try
@@ -214,7 +214,7 @@ internal sealed class CatalogComponentUpdateService
             // The margin of 100000000 bytes is kept free on top of the installed bytes and the
             // largest archive, so a plan with 40 MB installed and a 300 MB archive needs about 440
             // MB available.
-            if (new DriveInfo(Path.GetPathRoot(stage)!).AvailableFreeSpace < plan.InstalledBytes + extracted + 100000000)
+            if (new DriveInfo(Path.GetPathRoot(stage)!).AvailableFreeSpace < plan.InstalledBytes + largestArchive + 100000000)
             {
                 throw new IOException("Not enough free space to prepare the component update.");
             }

@@ -272,7 +272,7 @@ public sealed class CustomDictionaryService
             var preferredText = parts[0];
             var variants = parts.Length == 1
                 ? Array.Empty<string>()
-                : parts[1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToArray();
+                : parts[1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             entries.Add(new CustomDictionaryEntry(preferredText, variants));
         }
         // Файл может быть отредактирован вручную, поэтому загрузка проверяет тот же контракт,
