@@ -8,7 +8,7 @@ using Whisper.net.LibraryLoader;
 namespace VoiceType.Services;
 
 /// <summary>
-/// Issue #11: выбирает нативную runtime-библиотеку Whisper на основе настроек и выполняет
+/// Выбирает нативную runtime-библиотеку Whisper на основе настроек и выполняет
 /// надёжный fallback на CPU, если GPU недоступен (драйвер, библиотека, VRAM).
 /// </summary>
 public static class WhisperRuntimeConfigurator
@@ -41,7 +41,7 @@ public static class WhisperRuntimeConfigurator
     public static ComputeBackend EffectiveBackend => _effectiveBackend ?? ComputeBackend.Cpu;
 
     /// <summary>
-    /// Issue #11/#17: подготавливает runtime к распознаванию. Без выбранного GPU или при
+    /// Подготавливает runtime к распознаванию. Без выбранного GPU или при
     /// недоступности NVIDIA CUDA и Vulkan принудительно переходит в CPU-режим, чтобы
     /// речевой результат не терялся из-за нативного сбоя GPU-библиотеки.
     /// </summary>
@@ -83,7 +83,7 @@ public static class WhisperRuntimeConfigurator
     }
 
     /// <summary>
-    /// Issue #27: третий этап проверяет переносимый Vulkan backend даже в mixed-GPU системе.
+    /// Третий этап проверяет переносимый Vulkan backend даже в mixed-GPU системе.
     /// Распознавание остаётся с auto, но WhisperFactory создаётся только в своей one-shot subprocess-команде.
     /// </summary>
     internal static void ConfigureForVulkanProbe()
@@ -92,7 +92,7 @@ public static class WhisperRuntimeConfigurator
     }
 
     /// <summary>
-    /// Issue #36: настройки выбираются всегда, но дочерний процесс распознавания может запуститься
+    /// Настройки выбираются всегда, но дочерний процесс распознавания может запуститься
     /// до появления GPU-драйвера в PATH. Для GPU-режима выполняется короткий ограниченный
     /// повтор обнаружения; после его успешного завершения WhisperFactory сможет выбрать устройство.
     /// </summary>
