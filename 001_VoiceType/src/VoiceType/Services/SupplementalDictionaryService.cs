@@ -64,7 +64,7 @@ internal static partial class SupplementalDictionaryMigration
                 var existing = ReadSources(sourcesPath);
                 var registry = existing.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.Ordinal);
                 var added = new List<string>();
-                var walNotice = new List<string> { Notice };
+                var keptLines = new List<string> { Notice };
                 foreach (var line in originalLines)
                 {
                     if (ArticleLinkRegex().IsMatch(line))
@@ -83,14 +83,14 @@ internal static partial class SupplementalDictionaryMigration
                         if (line.StartsWith('#') && registry.Add(line))
                             added.Add(line);
                         if (!MovedMetadataRegex().IsMatch(line))
-                            walNotice.Add(line);
+                            keptLines.Add(line);
                     }
                 }
                 // The sources file is written before the list is rewritten. A failure between the
                 // two leaves attribution duplicated rather than lost.
                 if (added.Count > 0 && !WriteAtomic(sourcesPath, existing.TrimEnd('\r', '\n') + "\r\n" + string.Join("\r\n", added) + "\r\n", sourcesIdentity))
                     return false;
-                return WriteAtomic(path, string.Join("\r\n", walNotice) + "\r\n", identity);
+                return WriteAtomic(path, string.Join("\r\n", keptLines) + "\r\n", identity);
             }
             finally { lockHandle.ReleaseMutex(); }
         }
@@ -265,14 +265,14 @@ public sealed partial class SupplementalDictionaryService
         var error = SupplementalDictionaryError.Unreadable;
         try
         {
-            var runtimeInfo = new FileInfo(path);
-            if (!runtimeInfo.Exists)
+            var fileInfo = new FileInfo(path);
+            if (!fileInfo.Exists)
             {
                 var missingResult = new SupplementalDictionaryStatus(path, Empty, SupplementalDictionaryError.Missing);
                 _cache[kind] = new("missing", missingResult);
                 return missingResult;
             }
-            identity = runtimeInfo.LastWriteTimeUtc.Ticks + ":" + runtimeInfo.Length;
+            identity = fileInfo.LastWriteTimeUtc.Ticks + ":" + fileInfo.Length;
             // A cached Unreadable result is always retried, even when the file's timestamp and
             // length are unchanged, because the cause may be transient, such as a lock held by
             // another process.
@@ -281,7 +281,7 @@ public sealed partial class SupplementalDictionaryService
             // From here on, any failure other than an I/O or access error is reported as Invalid
             // content.
             error = SupplementalDictionaryError.Invalid;
-            if (runtimeInfo.Length > MaximumFileBytes)
+            if (fileInfo.Length > MaximumFileBytes)
                 throw new InvalidDataException("Lexicon is too large.");
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             DictionaryContentReads++;
@@ -291,19 +291,19 @@ public sealed partial class SupplementalDictionaryService
                 detectEncodingFromByteOrderMarks: true);
             var words = new HashSet<string>(StringComparer.Ordinal);
             var wikiLines = new List<string>();
-            var sawCurrentArticle = false;
+            var sawLegacyMarker = false;
             var lineCount = 0;
             while (reader.ReadLine() is { } line)
             {
                 if (++lineCount > 100_000) throw new InvalidDataException("Too many lexicon lines.");
                 var trimmed = line.Trim();
-                sawCurrentArticle |= line == SupplementalDictionaryMigration.LegacyMarker;
+                sawLegacyMarker |= line == SupplementalDictionaryMigration.LegacyMarker;
                 if (wikiLines is not null)
                 {
                     // wikiLines collects lines only while the file looks like pure attribution.
                     // The first word line before the marker disables collection permanently by
                     // setting it to null.
-                    if (sawCurrentArticle || trimmed.Length == 0 || trimmed.StartsWith('#')) wikiLines.Add(line);
+                    if (sawLegacyMarker || trimmed.Length == 0 || trimmed.StartsWith('#')) wikiLines.Add(line);
                     else wikiLines = null!;
                 }
                 if (trimmed.Length == 0 || trimmed.StartsWith('#')) continue;
@@ -320,7 +320,7 @@ public sealed partial class SupplementalDictionaryService
             // legacy marker had been seen before a word line, so only pure attribution files are
             // rewritten. On success the identity is re-read because the rewrite changed the file's
             // timestamp and length, and caching the old identity would force a needless reparse.
-            if (sawCurrentArticle && wikiLines is not null && SupplementalDictionaryMigration.TryCompact(path, wikiLines, identity))
+            if (sawLegacyMarker && wikiLines is not null && SupplementalDictionaryMigration.TryCompact(path, wikiLines, identity))
                 identity = SupplementalDictionaryMigration.Identity(path);
             var parsed = new SupplementalDictionaryStatus(path, words.ToFrozenSet(StringComparer.Ordinal), SupplementalDictionaryError.None);
             _cache[kind] = new(identity, parsed);
