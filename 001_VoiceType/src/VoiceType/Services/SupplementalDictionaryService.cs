@@ -114,7 +114,7 @@ internal static partial class SupplementalDictionaryMigration
                 if (!File.Exists(path) || !File.ReadLines(path, Encoding).Take(16).Contains(LegacyMarker, StringComparer.Ordinal))
                     continue;
                 var identity = Identity(path);
-                if (new FileInfo(path).Length > 2_097_152)
+                if (new FileInfo(path).Length > SupplementalDictionaryService.MaximumFileBytes)
                     continue;
                 TryCompact(path, File.ReadAllLines(path, Encoding), identity);
             }
@@ -171,7 +171,7 @@ public sealed record SupplementalDictionarySnapshot(
 
 public sealed partial class SupplementalDictionaryService
 {
-    private const long MaximumFileBytes = 2_097_152;
+    internal const long MaximumFileBytes = 2_097_152;
     private static readonly IReadOnlySet<string> Empty = Array.Empty<string>().ToFrozenSet();
 
     private sealed record CachedPack(string Identity, SupplementalDictionaryStatus Status);
