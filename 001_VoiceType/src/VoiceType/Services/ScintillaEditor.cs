@@ -37,9 +37,8 @@ internal sealed class ScintillaEditor(Func<uint, long, long, long?> send)
             return KeyboardLayoutCorrection.ConvertSelection(selected,isKnownWord) is {} selectedCorrection
                 ?new(selection,start,end,selected,selectedCorrection):null;
         }
-        long caret=selection.Caret,line;
-        if(Get(LineFromPosition,caret) is not {} rawLine)return null;
-        line=rawLine;
+        long caret=selection.Caret;
+        if(Get(LineFromPosition,caret) is not {} line)return null;
         // The line bounds must bracket the caret and stay within the document, or the window below
         // could read outside the current line.
         if(Get(PositionFromLine,line) is not {} docStart||docStart<0||docStart>caret
