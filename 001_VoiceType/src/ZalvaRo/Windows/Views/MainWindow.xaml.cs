@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         // Value 2 asks the window manager for rounded corners; attribute 33 takes a 4-byte int,
         // which is why the size argument is 4.
         var round = 2;                     // DWMWA_WINDOW_CORNER_PREFERENCE = DWMWCP_ROUND
-        Native.DwmSetWindowAttribute(hwnd, 33, ref round, 4);
+        Native.DwmSetWindowAttribute(hwnd, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref round, 4);
         ThemeManager.ApplyWindowFrame(hwnd);
 
         // ارتفاع پنجره نباید از فضای کار صفحه بیشتر باشد؛ در صفحه کوچک
