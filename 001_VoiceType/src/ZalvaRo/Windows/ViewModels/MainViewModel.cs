@@ -48,7 +48,7 @@ public sealed class MainViewModel : Observable
     public string Tier { get => _tier; set { if (!Set(ref _tier, value)) return; Raise(nameof(IsPremium)); Raise(nameof(BalanceMinutes)); Raise(nameof(IsLowBalance)); } }
 
     public ObservableCollection<AnnouncementSlide> Slides { get; } = [];
-    private TimeSpan _slideInterval = TimeSpan.FromSeconds(7);
+    private TimeSpan _slideInterval = TimeSpan.FromSeconds(AnnouncementFeed.DefaultSeconds);
 
     public AnnouncementSlide? CurrentSlide
     {
