@@ -7,7 +7,7 @@ using VoiceType.Models;
 namespace VoiceType.Services;
 
 /// <summary>
-/// Swaps the theme dictionary that app.xaml merges as MergedDictionaries[0] (Themes/Dark.xaml or
+/// Swaps the theme dictionary that App.xaml merges as MergedDictionaries[0] (Themes/Dark.xaml or
 /// Themes/Light.xaml) and keeps the DWM title bars of open windows in step.
 /// </summary>
 public static class ThemeService

@@ -4,7 +4,7 @@ namespace VoiceType.Services;
 
 /// <summary>
 /// MessageBox replacement that shows the themed MessageDialogWindow. It also works before the
-/// main window exists, because app.xaml merges the default theme with the button styles.
+/// main window exists, because App.xaml merges the default theme with the button styles.
 /// </summary>
 public static class ThemedMessageBox
 {
