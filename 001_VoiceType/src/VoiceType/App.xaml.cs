@@ -71,24 +71,21 @@ public partial class App : Application
         if (LocalStorageManagementService.IsWorkerInvocation(e.Args))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var workerResult = LocalStorageManagementService.RunWorker(e.Args);
-            Shutdown(workerResult);
+            Shutdown(LocalStorageManagementService.RunWorker(e.Args));
             return;
         }
 
         if (BenchmarkWorker.IsWorkerInvocation(e.Args))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var code = Task.Run(() => BenchmarkWorker.RunAsync(e.Args)).GetAwaiter().GetResult();
-            Shutdown(code);
+            Shutdown(Task.Run(() => BenchmarkWorker.RunAsync(e.Args)).GetAwaiter().GetResult());
             return;
         }
 
         if (RecognitionWorker.IsWorkerInvocation(e.Args))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            var code = Task.Run(() => RecognitionWorker.RunAsync(e.Args)).GetAwaiter().GetResult();
-            Shutdown(code);
+            Shutdown(Task.Run(() => RecognitionWorker.RunAsync(e.Args)).GetAwaiter().GetResult());
             return;
         }
 
@@ -187,7 +184,7 @@ public partial class App : Application
         catch (Exception exception)
         {
             var logPath = AppLogger.WriteFatal(exception);
-            VoiceType.Services.ThemedMessageBox.Show(LocalizationService.Translate(LocalizationService.IsEnglish
+            ThemedMessageBox.Show(LocalizationService.Translate(LocalizationService.IsEnglish
                 ? "VoiceType could not start.\n\n"
                   + exception.Message + "\n\nDetails were written to:\n" + logPath
                 : "Не удалось запустить VoiceType.\n\n"
