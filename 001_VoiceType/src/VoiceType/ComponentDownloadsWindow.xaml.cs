@@ -175,10 +175,10 @@ public partial class ComponentDownloadsWindow : Window
                 FormatSize(missingCuda.Packages.Sum(package => package.Source.Bytes));
             // When the toolkit is already installed on the system the row is still offered but not
             // pre-selected.
-            var cudaUnavailable = !hasCuda ? unavailable + " · " + cudaStatus :
+            var cudaRowStatus = !hasCuda ? unavailable + " · " + cudaStatus :
                 missingCuda.ToolkitReady ? LocalizationService.Get("ComponentCudaSystem") + " · " + cudaStatus :
                 cudaStatus;
-            AddBackend(cudaName, cudaUnavailable, missingCuda.Packages,
+            AddBackend(cudaName, cudaRowStatus, missingCuda.Packages,
                 hasCuda && !missingCuda.ToolkitReady, cudaTooltip);
         }
         return rows.ToArray();
@@ -186,16 +186,15 @@ public partial class ComponentDownloadsWindow : Window
 
     private void RefreshActions()
     {
-        // The name is inverted: this is true when no operation is running, so buttons and lists
-        // are enabled only while idle.
-        var running = _operation is null;
+        // True when no operation is running, so buttons and lists are enabled only while idle.
+        var idle = _operation is null;
         var allBytes = ModelRows.Sum(row => row.Bytes);
         var selectedBytes = ModelRows.Where(row => row.IsSelected).Sum(row => row.Bytes) +
             BackendRows.Where(row => row.IsSelected).Sum(row => row.Bytes);
-        SelectedButton.IsEnabled = running && selectedBytes > 0;
-        AllButton.IsEnabled = running && allBytes > 0;
-        ModelList.IsEnabled = running;
-        BackendList.IsEnabled = running;
+        SelectedButton.IsEnabled = idle && selectedBytes > 0;
+        AllButton.IsEnabled = idle && allBytes > 0;
+        ModelList.IsEnabled = idle;
+        BackendList.IsEnabled = idle;
         SetLabel(SelectedButton, "ComponentDownloadSelected", selectedBytes);
         SetLabel(AllButton, "ComponentDownloadAll", allBytes);
     }

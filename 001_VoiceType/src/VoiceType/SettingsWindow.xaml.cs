@@ -372,11 +372,11 @@ public partial class SettingsWindow : Window
         foreach (SupplementalDictionaryKind kind in Enum.GetValues<SupplementalDictionaryKind>())
         {
             SupplementalDictionaryStatus status = _supplementalDictionaries.GetStatus(kind);
-            var status_run = kind == SupplementalDictionaryKind.Slang ? RussianSlangStatusRun : RussianProfanityStatusRun;
+            var statusRun = kind == SupplementalDictionaryKind.Slang ? RussianSlangStatusRun : RussianProfanityStatusRun;
             var link = kind == SupplementalDictionaryKind.Slang ? RussianSlangFileLink : RussianProfanityFileLink;
             // Any load error shows one generic message instead of a word count. The file path
             // stays in the link tooltip so the file can still be opened.
-            status_run.Text = status.Error == SupplementalDictionaryError.None
+            statusRun.Text = status.Error == SupplementalDictionaryError.None
                 ? LocalizationService.Get("WiktionaryWordCount", status.Words.Count)
                 : LocalizationService.Get("WiktionaryFileError");
             link.ToolTip = status.FilePath;
