@@ -177,7 +177,7 @@ public partial class MainWindow
 
         // Automatic scanning looks back at most 2,048 characters so each space keystroke stays
         // cheap on long transcripts.
-        var start = Math.Max(0, caret - 2_048);
+        var start = Math.Max(0, caret - KeyboardLayoutCorrection.MaxPrefixLength);
         if (start > 0)
         {
             // Move the window start forward to the next whitespace so the scan never begins in the
