@@ -99,17 +99,17 @@ public partial class App : Application
     private static void MicTest()
     {
         var lines = new List<string> { "devices: " + string.Join(" | ", Recorder.Devices()) };
-        using var handler = new Recorder();
+        using var recorder = new Recorder();
         var frames = 0;
         // Counted with Interlocked because Level may fire off the calling thread.
-        handler.Level += _ => Interlocked.Increment(ref frames);
+        recorder.Level += _ => Interlocked.Increment(ref frames);
         var clock = System.Diagnostics.Stopwatch.StartNew();
         // The -1 argument is passed as is to Recorder.Start.
-        handler.Start(-1);
+        recorder.Start(-1);
         Thread.Sleep(3000);
-        lines.Add($"elapsed before stop: {handler.Elapsed.TotalSeconds:F2}s, wall {clock.Elapsed.TotalSeconds:F2}s, buffers {frames}");
+        lines.Add($"elapsed before stop: {recorder.Elapsed.TotalSeconds:F2}s, wall {clock.Elapsed.TotalSeconds:F2}s, buffers {frames}");
         // Elapsed is read before Stop so the report can compare the recorder clock with wall time.
-        var result = handler.Stop();
+        var result = recorder.Stop();
         lines.Add($"duration {result.Duration.TotalSeconds:F2}s, bytes {result.Wav.Length}, peak {result.PeakDb:F1} dB");
         Directory.CreateDirectory(AppPaths.DataDir);
         File.WriteAllLines(System.IO.Path.Combine(AppPaths.DataDir, "mic-test.txt"), lines);

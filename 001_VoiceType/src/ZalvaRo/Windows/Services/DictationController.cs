@@ -349,10 +349,10 @@ public sealed class DictationController
 
         // A copy without a paste is shown for 4 s instead of 1.8 s; a failed copy points to the
         // history, which keeps the text.
-        var couldPaste = await TextInserter.InsertAsync(text, target, _host.Settings.AutoPaste);
-        if (couldPaste == InsertOutcome.Pasted)
+        var outcome = await TextInserter.InsertAsync(text, target, _host.Settings.AutoPaste);
+        if (outcome == InsertOutcome.Pasted)
             Overlay.ShowDone("نوشته شد", note ?? Fa.Preview(text), TimeSpan.FromSeconds(1.8));
-        else if (couldPaste == InsertOutcome.NotCopied)
+        else if (outcome == InsertOutcome.NotCopied)
             Overlay.ShowMessage(OverlayTone.Warning, "کپی نشد؛ متن در تاریخچه هست", note ?? Fa.Preview(text));
         else
             Overlay.ShowDone("کپی شد؛ Ctrl+V بزن", note ?? Fa.Preview(text), TimeSpan.FromSeconds(4));
