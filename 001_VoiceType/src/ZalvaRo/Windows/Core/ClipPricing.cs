@@ -30,7 +30,7 @@ public static class ClipPricing
         if (available <= 0 || Price(minBillable, perMinute, minBillable, step) > available) return 0;
         // Starts from the floor estimate, then steps down while the ceiling-rounded price still
         // exceeds the balance.
-        var units = (double)Math.Floor(available * 60.0 / perMinute / step) * step;
+        var units = Math.Floor(available * 60.0 / perMinute / step) * step;
         while (units > 0 && Price(units, perMinute, minBillable, step) > available)
             units -= step;
         return Math.Max(units, minBillable);
