@@ -364,7 +364,7 @@ public static class WavEncoder
     /// Builds a short sequence of pure sine notes as a WAV file (PCM16 mono). Each note gets a short
     /// linear attack/release ramp so there is no click at its edges.
     /// </summary>
-    public static byte[] Tones(int sampleRate, double volume, params (double HzValue, int Ms)[] notes)
+    public static byte[] Tones(int sampleRate, double volume, params (double Hz, int Ms)[] notes)
     {
         // Sample counts use integer division, so 16000 Hz for 10 ms gives 160 samples; notes
         // shorter than one sample contribute nothing.

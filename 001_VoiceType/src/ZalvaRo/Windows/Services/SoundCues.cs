@@ -22,7 +22,7 @@ public sealed class SoundCues
 
     public void Error() => Play(_error);
 
-    private static SoundPlayer Player(params (double HzValue, int Ms)[] notes) =>
+    private static SoundPlayer Player(params (double Hz, int Ms)[] notes) =>
         new(new MemoryStream(WavEncoder.Tones(SampleRate, 0.25, notes)));
 
     private void Play(SoundPlayer player)
