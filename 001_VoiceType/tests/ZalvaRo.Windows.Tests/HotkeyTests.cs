@@ -5,7 +5,7 @@ namespace ZalvaRo.Windows.Tests;
 public class HotkeyTests
 {
     [Theory]
-    [InlineData((int)(HotkeyModifiers.Control | HotkeyModifiers.Shift), 0x20, true)] // Ctrl+Shift+Space
+    [InlineData((int)(HotkeyModifiers.Control | HotkeyModifiers.Shift), HotkeyGesture.VkSpace, true)] // Ctrl+Shift+Space
     [InlineData((int)HotkeyModifiers.None, 0x70, true)]                            // F1 alone
     [InlineData((int)HotkeyModifiers.None, 0x13, true)]                            // Pause alone
     [InlineData((int)HotkeyModifiers.Alt, 0x51, true)]                             // Alt+Q

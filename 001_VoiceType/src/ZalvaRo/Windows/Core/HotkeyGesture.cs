@@ -38,7 +38,7 @@ public sealed record HotkeyGesture(
         {
             [0x08] = "Backspace", [0x09] = "Tab",  [0x0D] = "Enter",
             [0x13] = "Pause",     [0x14] = "CapsLock",
-            [0x1B] = "Esc",       [0x20] = "Space",
+            [0x1B] = "Esc",       [VkSpace] = "Space",
             [0x21] = "PageUp",    [0x22] = "PageDown",
             [0x23] = "End",       [0x24] = "Home",
             [0x25] = "Left",      [0x26] = "Up",
