@@ -17,7 +17,7 @@ public sealed record HotkeyGesture(
             VkSpace);
 
     /// <summary>
-    /// Validate compares against 0x20 and the other raw virtual-key codes directly, so these values
+    /// Validate compares raw virtual-key codes directly, so these values
     /// must stay the Windows virtual-key numbers.
     /// </summary>
     public const int VkSpace = 0x20;

@@ -277,7 +277,7 @@ public sealed class VoiceTypeApi
             402 => new ApiError(ApiErrorKind.InsufficientBalance, message ?? "اعتبارت کافی نیست.", status),
             404 => new ApiError(ApiErrorKind.NotFound, message ?? "پیدا نشد.", status),
             429 => new ApiError(ApiErrorKind.RateLimited, message ?? "درخواست‌ها زیاد شد. چند ثانیه صبر کن.", status),
-            >= 500 and 503 => new ApiError(ApiErrorKind.Busy, message ?? "سرویس الان شلوغ است. دوباره بگو.", status),
+            503 => new ApiError(ApiErrorKind.Busy, message ?? "سرویس الان شلوغ است. دوباره بگو.", status),
             >= 500 => new ApiError(ApiErrorKind.Server, "خطای سرور. کمی بعد دوباره امتحان کن.", status),
             _ => new ApiError(ApiErrorKind.Server, message ?? "درخواست انجام نشد.", status),
         };
