@@ -7,7 +7,7 @@ using VoiceType.Services;
 
 namespace VoiceType.Tests;
 
-public sealed class StartupFoundationTests : IDisposable
+public sealed class SettingsAndLanguageTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("voicetype-settings-").FullName;
     private string SettingsPath => Path.Combine(_directory, "VoiceType.ini");
